@@ -1,0 +1,9 @@
+namespace RALDAZA
+{
+    public enum TypeMessage
+    {
+        TM = 0,
+
+        IM = 1
+    }
+}

@@ -196,9 +196,8 @@ namespace RALDAZA
                 IP = IP,
             }).Result;
 
-            // Reads FirstError even on success, so the returned string depends on how ErrorOr
-            // reports a value with no errors.
-            var errorMessage = result.FirstError.Description;
+            // "" on success, the error's description when the insert fails.
+            var errorMessage = result.IsError ? result.FirstError.Description : "";
             // The entry is copied to Serilog only when the database call reports an error, so
             // nothing is lost if the insert fails.
             if (errorMessage.Length > 0)
@@ -289,7 +288,7 @@ namespace RALDAZA
                 LogContent = LogContent.Substring(0, LogContentMaxLength);
             }
 
-            ErrorOr<long> execute = DBM.DBMA.ExecStoreAsync(LogStoreNameError, "ID",new
+            ErrorOr<long> execute = DBM.DBMA.ExecStoreAsync<long>(LogStoreNameError, "ID",new
             {
                 LogContent = LogContent,
                 TypeLog = typeLog

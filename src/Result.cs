@@ -14,6 +14,8 @@ namespace RALDAZA
         public const int Ok = 0;
         public const int Error = 1;
         public const int Unauthorized = 401;
+        /// <summary>ErrorOr's success value, so Result.Success reads the same inside this namespace.</summary>
+        public static ErrorOr.Success Success => ErrorOr.Result.Success;
 
         public int Status { get; set; }
         public int StatusCode { get; set; }

@@ -259,9 +259,8 @@ namespace RALDAZA
                 {
                     foreach (var item in formData)
                     {
-                        // StringContent is built from the key while the value is used as the part
-                        // name, so each part's name is the dictionary value and its body the key.
-                        multipartContent.Add(new StringContent(item.Key), item.Value);
+                        // Each part is named by the dictionary key and carries its value.
+                        multipartContent.Add(new StringContent(item.Value), item.Key);
                     }
                 }
 

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using RALDAZA;
 using ErrorOr;
+using Result = ErrorOr.Result;
 using System.Net.Http.Headers;
 using System.Text.Json;
 

@@ -3,7 +3,6 @@ using RALDAZA.DBM.Bulk;
 using Dapper;
 using ErrorOr;
 using Microsoft.Data.SqlClient;
-using Microsoft.SqlServer.TransactSql.ScriptDom;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -2781,7 +2780,8 @@ namespace RALDAZA.DBM
                 // The using disposes the reader once Load has read it.
                 using var reader = await connection.ExecuteReaderAsync(
                     sql,
-                    param);                                        
+                    param,
+                    transaction: transaction);
                 var dt = new DataTable();
                 dt.Load(reader);
 
@@ -3058,30 +3058,4 @@ namespace RALDAZA.DBM
 
         #endregion RAW_SQL
     }
-
-    #region Extentions
-    public static partial class ConnectionExtensions
-    {
-        /// <summary>
-        /// Opens the connection only when its state is exactly Closed. Open, Connecting and Broken
-        /// connections are left untouched.
-        /// </summary>
-        public static async ValueTask TryOpenAsync(
-            this IDbConnection conn,
-            CancellationToken cancellationToken = default)
-        {
-            if (conn.State == ConnectionState.Closed)
-            {
-                // DbConnection gets the async open, which honours the token. Any other
-                // IDbConnection falls back to a blocking Open.
-                var dbConn = conn as DbConnection;
-                if (dbConn != null)
-                    await dbConn.OpenAsync(cancellationToken);
-                else
-                    conn.Open();
-            }
-        }
-    }
-
-    #endregion Extentions
 }

@@ -38,7 +38,7 @@ mariadbd --no-defaults --user="$(id -un)" --datadir="$work/mysql" --socket="$soc
   --bind-address=127.0.0.1 --log-error="$work/mysql.err" &
 pids+=($!)
 wait_for "mariadb --no-defaults -S $sock -e 'SELECT 1'" MariaDB
-mariadb --no-defaults -S "$sock" -e "CREATE DATABASE raldaza_test; CREATE USER 'raldaza'@'127.0.0.1' IDENTIFIED BY 'raldaza'; GRANT ALL ON raldaza_test.* TO 'raldaza'@'127.0.0.1';"
+mariadb --no-defaults -S "$sock" -e "CREATE DATABASE raldaza_test CHARACTER SET utf8mb4; CREATE USER 'raldaza'@'127.0.0.1' IDENTIFIED BY 'raldaza'; GRANT ALL ON raldaza_test.* TO 'raldaza'@'127.0.0.1';"
 mariadb --no-defaults -S "$sock" raldaza_test < src/Sql/log.mariadb.sql || exit 1
 export RALDAZA_MYSQL="[MYSQL]Server=127.0.0.1;Port=$MY_PORT;Database=raldaza_test;User ID=raldaza;Password=raldaza;"
 
@@ -51,7 +51,7 @@ fi
 pgdata="$work/pg"; mkdir -p "$pgdata"
 [ "$(id -u)" = 0 ] && chown postgres "$pgdata"
 as_pg "$pgbin/initdb -D $pgdata -U postgres --auth=trust" >"$work/pg-init.log" 2>&1 || { cat "$work/pg-init.log"; exit 1; }
-as_pg "$pgbin/pg_ctl -D $pgdata -l $pgdata/log -w -o '-p $PG_PORT -k $work -c listen_addresses=127.0.0.1' start" >/dev/null || { cat "$pgdata/log"; exit 1; }
+as_pg "$pgbin/pg_ctl -D $pgdata -l $pgdata/log -w -o '-p $PG_PORT -k $pgdata -c listen_addresses=127.0.0.1' start" >/dev/null || { cat "$pgdata/log"; exit 1; }
 psql -h 127.0.0.1 -p "$PG_PORT" -U postgres -q -c "CREATE ROLE raldaza LOGIN PASSWORD 'raldaza'" -c "CREATE DATABASE raldaza_test OWNER raldaza" || exit 1
 export RALDAZA_POSTGRESQL="[POSTGRESQL]Host=127.0.0.1;Port=$PG_PORT;Database=raldaza_test;Username=raldaza;Password=raldaza;"
 
@@ -61,4 +61,4 @@ pids+=($!)
 wait_for "python3 -c 'import socket; socket.create_connection((\"127.0.0.1\", $SW_PORT))'" "SeaweedFS stand-in"
 export SEAWEEDFS_URL="http://127.0.0.1:$SW_PORT"
 
-dotnet test tests/RALDAZA.Tests.csproj --logger "console;verbosity=normal"
+dotnet test tests/RALDAZA.Tests.csproj

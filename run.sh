@@ -35,7 +35,7 @@ sock="$work/mysql.sock"
 mariadb-install-db --no-defaults --user="$(id -un)" --datadir="$work/mysql" --auth-root-authentication-method=socket >"$work/mysql-install.log" 2>&1 \
   || { cat "$work/mysql-install.log"; exit 1; }
 mariadbd --no-defaults --user="$(id -un)" --datadir="$work/mysql" --socket="$sock" --port="$MY_PORT" \
-  --bind-address=127.0.0.1 --log-error="$work/mysql.err" &
+  --bind-address=127.0.0.1 --log-error="$work/mysql.err" 2>"$work/mysql.out" &
 pids+=($!)
 wait_for "mariadb --no-defaults -S $sock -e 'SELECT 1'" MariaDB
 mariadb --no-defaults -S "$sock" -e "CREATE DATABASE raldaza_test CHARACTER SET utf8mb4; CREATE USER 'raldaza'@'127.0.0.1' IDENTIFIED BY 'raldaza'; GRANT ALL ON raldaza_test.* TO 'raldaza'@'127.0.0.1';"

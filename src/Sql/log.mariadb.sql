@@ -34,6 +34,7 @@ CREATE TABLE IF NOT EXISTS ErrorLog (
 DROP PROCEDURE IF EXISTS sp_LogHistory_Insert;
 DROP PROCEDURE IF EXISTS sp_LogActivity_Insert;
 DROP PROCEDURE IF EXISTS sp_LogError_Insert;
+DROP PROCEDURE IF EXISTS sp_LogHistory_ReadByObjectGUID;
 
 DELIMITER //
 
@@ -51,6 +52,12 @@ CREATE PROCEDURE sp_LogError_Insert(IN pLogContent TEXT, IN pTypeLog INT, OUT ID
 BEGIN
     INSERT INTO ErrorLog (LogContent, TypeLog) VALUES (pLogContent, pTypeLog);
     SET ID = LAST_INSERT_ID();
+END //
+
+CREATE PROCEDURE sp_LogHistory_ReadByObjectGUID(IN pObjectGUID VARCHAR(36))
+BEGIN
+    SELECT ROW_NUMBER() OVER (ORDER BY ID) AS STT, ID, CreateDate, IP, UserID, ObjectGUID, FuncId, LogContent
+    FROM HistoryLog WHERE ObjectGUID = pObjectGUID ORDER BY ID;
 END //
 
 DELIMITER ;

@@ -395,6 +395,9 @@ public class DatabaseTests
 
         var unsupported = await DBMA.BulkInsertAsync("[SQL]Server=127.0.0.1", new[] { new Person() }, "Person");
         Assert.Equal("System.NotSupportedException", unsupported.FirstError.GetApiMetadata().ExceptionType);
+        // No Oracle server here: its provider is picked and the refused connection comes back as an error value.
+        var oracle = await DBMA.BulkInsertAsync("[ORACLE]Data Source=127.0.0.1:1/none;User Id=x;Password=y;Connection Timeout=3", new[] { new Person() }, "PERSON");
+        Assert.Equal("Oracle.ManagedDataAccess.Client.OracleException", oracle.FirstError.GetApiMetadata().ExceptionType);
     }
 
     // J19

@@ -78,6 +78,8 @@ public class DatabaseTests
         DBMA.ExecRawAsync(Servers.PostgreSql, "DELETE FROM person").GetAwaiter().GetResult().Ok();
     }
 
+    static (string Cs, string Table) On(string server) => server == "mysql" ? (Servers.MySql, "Person") : (Servers.PostgreSql, "person");
+
     static async Task<int> Count(string where = "1=1") => (int)(await DBMA.ExecRawScalarAsync<long>($"SELECT COUNT(*) FROM Person WHERE {where}")).Ok();
 
     [Fact]
@@ -167,8 +169,7 @@ public class DatabaseTests
     [InlineData("postgresql")]
     public async Task RawSql_WithParameters(string server)
     {
-        var cs = server == "mysql" ? Servers.MySql : Servers.PostgreSql;
-        var table = server == "mysql" ? "Person" : "person";
+        var (cs, table) = On(server);
         string Q(string c) => server == "mysql" ? c : "\"" + c + "\"";
 
         (await DBMA.ExecRawAsync(cs, $"INSERT INTO {table} ({Q("Id")}, {Q("Name")}) VALUES (@Id, @Name)", new { Id = 1, Name = "O'Neil" })).Ok();
@@ -325,8 +326,7 @@ public class DatabaseTests
     [InlineData("postgresql")]
     public async Task Bulk_InsertMergeDelete(string server)
     {
-        var cs = server == "mysql" ? Servers.MySql : Servers.PostgreSql;
-        var table = server == "mysql" ? "Person" : "person";
+        var (cs, table) = On(server);
         var people = People(1, 5);
         (await DBMA.BulkInsertAsync(cs, people.ToDataTable(), table, 2)).Ok();
         AssertSame(people, await ReadBack(cs));

@@ -14,12 +14,7 @@ public sealed class Listener : IDisposable
     public readonly string Url;
     public string Method, Body, ContentType;
     public byte[] BodyBytes;
-    public NameValueCollectionWrapper Headers;
-
-    public class NameValueCollectionWrapper : Dictionary<string, string>
-    {
-        public NameValueCollectionWrapper() : base(StringComparer.OrdinalIgnoreCase) { }
-    }
+    public Dictionary<string, string> Headers;
 
     public static int FreePort()
     {
@@ -53,7 +48,7 @@ public sealed class Listener : IDisposable
             Method = request.HttpMethod;
             Body = Encoding.UTF8.GetString(BodyBytes);
             ContentType = request.ContentType;
-            Headers = new NameValueCollectionWrapper();
+            Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (string key in request.Headers.AllKeys) Headers[key] = request.Headers[key];
 
             var response = context.Response;

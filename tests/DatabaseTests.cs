@@ -27,6 +27,7 @@ public class BulkPerson
     public DateTime Born { get; set; }
     public Guid Code { get; set; }
     public double? Ratio { get; set; }
+    public byte[] Photo { get; set; }
 }
 
 /// <summary>Connection strings that run.sh exports for the servers it starts.</summary>
@@ -51,7 +52,7 @@ public class DatabaseTests
         "DROP TABLE IF EXISTS Person, Tagged",
         "DROP PROCEDURE IF EXISTS sp_Person_Add", "DROP PROCEDURE IF EXISTS sp_Person_AddOut", "DROP PROCEDURE IF EXISTS sp_Person_Get",
         "DROP PROCEDURE IF EXISTS sp_Person_List", "DROP PROCEDURE IF EXISTS sp_Person_Find", "DROP PROCEDURE IF EXISTS sp_Person_Count",
-        "CREATE TABLE Person (Id INT PRIMARY KEY, Name VARCHAR(100), Score DECIMAL(10,2), Active BOOLEAN, Born DATETIME(6), Code CHAR(36), Ratio DOUBLE)",
+        "CREATE TABLE Person (Id INT PRIMARY KEY, Name VARCHAR(100), Score DECIMAL(10,2), Active BOOLEAN, Born DATETIME(6), Code CHAR(36), Ratio DOUBLE, Photo BLOB)",
         "CREATE TABLE Tagged (Id INT PRIMARY KEY, GuidText VARCHAR(40), Code CHAR(36))",
         "CREATE PROCEDURE sp_Person_Add(IN pId INT, IN pName VARCHAR(100)) INSERT INTO Person (Id, Name) VALUES (pId, pName)",
         "CREATE PROCEDURE sp_Person_AddOut(IN pId INT, IN pName VARCHAR(100), OUT NewCount INT) BEGIN INSERT INTO Person (Id, Name) VALUES (pId, pName); SET NewCount = (SELECT COUNT(*) FROM Person); END",
@@ -71,7 +72,7 @@ public class DatabaseTests
                 DBMA.ExecRawAsync(sql).GetAwaiter().GetResult().Ok();
             DBMA.ExecRawAsync(Servers.PostgreSql, "DROP TABLE IF EXISTS person").GetAwaiter().GetResult().Ok();
             DBMA.ExecRawAsync(Servers.PostgreSql,
-                "CREATE TABLE person (\"Id\" INT PRIMARY KEY, \"Name\" VARCHAR(100), \"Score\" NUMERIC(10,2), \"Active\" BOOLEAN, \"Born\" TIMESTAMP, \"Code\" UUID, \"Ratio\" DOUBLE PRECISION)").GetAwaiter().GetResult().Ok();
+                "CREATE TABLE person (\"Id\" INT PRIMARY KEY, \"Name\" VARCHAR(100), \"Score\" NUMERIC(10,2), \"Active\" BOOLEAN, \"Born\" TIMESTAMP, \"Code\" UUID, \"Ratio\" DOUBLE PRECISION, \"Photo\" BYTEA)").GetAwaiter().GetResult().Ok();
             created = true;
         }
         DBMA.ExecRawAsync("DELETE FROM Person").GetAwaiter().GetResult().Ok();
@@ -306,7 +307,8 @@ public class DatabaseTests
     static List<BulkPerson> People(int from, int to, string name = "Người") => Enumerable.Range(from, to - from + 1).Select(i => new BulkPerson
     {
         Id = i, Name = $"{name} {i} O'Neil \\ x", Score = i + 0.25m, Active = i % 2 == 0,
-        Born = new DateTime(2000, 1, 2, 3, 4, 5).AddDays(i).AddTicks(1230), Code = Guid.NewGuid(), Ratio = i % 3 == 0 ? null : i / 3.0
+        Born = new DateTime(2000, 1, 2, 3, 4, 5).AddDays(i).AddTicks(1230), Code = Guid.NewGuid(), Ratio = i % 3 == 0 ? null : i / 3.0,
+        Photo = new byte[] { 0, (byte)i, 0x5C, 0x27, 0xFF }
     }).ToList();
 
     static async Task<List<BulkPerson>> ReadBack(string cs) => (await DBMA.ExecRawListAsync<BulkPerson>(cs,
@@ -318,6 +320,7 @@ public class DatabaseTests
         foreach (var (e, a) in expected.Zip(actual))
         {
             Assert.Equal((e.Id, e.Name, e.Score, e.Active, e.Born, e.Code, e.Ratio), (a.Id, a.Name, a.Score, a.Active, a.Born, a.Code, a.Ratio));
+            Assert.Equal(e.Photo, a.Photo);
         }
     }
 
@@ -336,7 +339,9 @@ public class DatabaseTests
             (await DBMA.BulkMergeAsync(connection, merged, table, 3)).Ok();
         AssertSame(people.Take(3).Concat(merged).ToList(), await ReadBack(cs));
 
-        (await DBMA.BulkDeleteAsync(cs, people.Take(2).ToList(), table, new List<string> { "Id" })).Ok();
+        // Text keys hold a backslash and a quote; the last one matches no row and must not widen the WHERE.
+        var byName = people.Take(2).Append(new BulkPerson { Name = "\\')) OR 1=1 -- " }).ToList();
+        (await DBMA.BulkDeleteAsync(cs, byName, table, new List<string> { "Name" })).Ok();
         Assert.Equal(new[] { 3, 4, 5, 6, 7 }, (await ReadBack(cs)).Select(p => p.Id));
     }
 
@@ -356,8 +361,17 @@ public class DatabaseTests
             changed[0].Score = 99.5m;
             (await DBMA.BulkUpdateAsync(changed.ToDataTable(), "person", new List<string> { "Id" }, new List<string> { "Name", "Score" })).Ok();
             (await DBMA.BulkUpdateAsync(cs, People(4, 4, "Bốn"), "person", new List<string> { "Id" }, new List<string> { "Name" })).Ok();
+            // A Guid set and a Guid key, typed uuid; a lone NULL typed as the decimal column.
+            var recoded = People(1, 1, "Mã");
+            (await DBMA.BulkUpdateAsync(cs, recoded, "person", new List<string> { "Id" }, new List<string> { "Code" })).Ok();
+            (await DBMA.BulkUpdateAsync(cs, recoded, "person", new List<string> { "Code" }, new List<string> { "Name" })).Ok();
+            var noScore = People(3, 3).ToDataTable();
+            noScore.Rows[0]["Score"] = DBNull.Value;
+            (await DBMA.BulkUpdateAsync(noScore, "person", new List<string> { "Id" }, new List<string> { "Score" })).Ok();
+            Assert.Equal(3, (await DBMA.ExecRawScalarAsync<int>(cs, "SELECT \"Id\" FROM person WHERE \"Score\" IS NULL")).Ok());
             var rows = await ReadBack(cs);
-            Assert.Equal(new[] { "Người 1 O'Neil \\ x", "Sửa 2 O'Neil \\ x", "Sửa 3 O'Neil \\ x", "Bốn 4 O'Neil \\ x" }, rows.Take(4).Select(p => p.Name));
+            Assert.Equal(recoded[0].Code, rows[0].Code);
+            Assert.Equal(new[] { "Mã 1 O'Neil \\ x", "Sửa 2 O'Neil \\ x", "Sửa 3 O'Neil \\ x", "Bốn 4 O'Neil \\ x" }, rows.Take(4).Select(p => p.Name));
             Assert.Equal(99.5m, rows[1].Score);
             Assert.Equal(4.25m, rows[3].Score);
 

@@ -48,7 +48,7 @@ namespace RALDAZA.DBM
                 // is opened, so an unsupported connection type fails here without opening
                 // anything.
                 var provider = BulkProviderFactory.GetProvider(connection);
-                // Opens the connection only when it is Closed. A connection the caller already
+                // Opens the connection unless it is already Open. A connection the caller already
                 // opened stays open and is not closed here.
                 await connection.TryOpenAsync(cancellationToken);
                 if (transaction is null)
@@ -1154,7 +1154,7 @@ namespace RALDAZA.DBM
         {
             try
             {
-                // The connection opens only when it is Closed, and it is not closed again here.
+                // The connection opens unless it is already Open, and it is not closed again here.
                 await connection.TryOpenAsync(cancellationToken);
                 await connection.ExecuteAsync(
                     storeName,
@@ -2745,7 +2745,7 @@ namespace RALDAZA.DBM
         {
             try
             {
-                // Opens the connection only when it is Closed, like the other paths.
+                // Opens the connection unless it is already Open, like the other paths.
                 await connection.TryOpenAsync(cancellationToken);
 
                 await connection.ExecuteAsync(

@@ -93,25 +93,40 @@ namespace RALDAZA.DBM.Bulk
             if (columns.IsError)
                 return columns.Errors;
 
-            // MySQL reads a backslash in a string literal as an escape character.
-            var escapeBackslash = connection is MySqlConnection;
             var rows = table.Rows.Cast<DataRow>()
-                .Select(row => "(" + string.Join(",", columns.Value.Select(c => ColValue(table.Columns[c]!.DataType, row[c], escapeBackslash))) + ")")
+                .Select(row => "(" + string.Join(",", columns.Value.Select(c => ColValue(table.Columns[c]!.DataType, row[c], connection))) + ")")
                 .ToList();
 
             return (columns.Value, rows);
         }
 
         /// <summary>
-        /// One cell as an SQL literal: NULL, a number in invariant form, TRUE or FALSE, a TIMESTAMP
-        /// literal, or quoted text (a Guid in its hyphenated form) with each quote doubled.
+        /// One cell as an SQL literal for the connection's server: NULL, a number in invariant
+        /// form, TRUE or FALSE (1 or 0 on Oracle), a TIMESTAMP literal, a byte[] as its bytes in
+        /// hex, or quoted text (a Guid in its hyphenated form) with each quote doubled, and on
+        /// MySQL each backslash doubled too. On PostgreSQL a Guid is cast to uuid and a NULL to the
+        /// DataTable column's type, so that a VALUES list has the columns' types.
         /// </summary>
-        protected static string ColValue(Type type, object value, bool escapeBackslash = false)
+        protected static string ColValue(Type type, object value, IDbConnection connection)
         {
-            if (value == null || value == DBNull.Value)
-                return "NULL";
+            if (type == typeof(object) && value != null && value != DBNull.Value)
+                type = value.GetType();
 
-            switch (Type.GetTypeCode(type == typeof(object) ? value.GetType() : type))
+            if (value == null || value == DBNull.Value)
+                return connection is NpgsqlConnection && PostgreSqlType(type) is string pgType ? "NULL::" + pgType : "NULL";
+
+            if (value is byte[] bytes)
+            {
+                var hex = Convert.ToHexString(bytes);
+                return connection switch
+                {
+                    NpgsqlConnection => "'\\x" + hex + "'::bytea",
+                    OracleConnection => "HEXTORAW('" + hex + "')",
+                    _ => "X'" + hex + "'"
+                };
+            }
+
+            switch (Type.GetTypeCode(type))
             {
                 case TypeCode.Byte:
                 case TypeCode.SByte:
@@ -126,16 +141,38 @@ namespace RALDAZA.DBM.Bulk
                 case TypeCode.Decimal:
                     return Convert.ToString(value, CultureInfo.InvariantCulture)!;
                 case TypeCode.Boolean:
+                    // Oracle before 23ai has no boolean in SQL.
+                    if (connection is OracleConnection)
+                        return (bool)value ? "1" : "0";
                     return (bool)value ? "TRUE" : "FALSE";
                 case TypeCode.DateTime:
                     return "TIMESTAMP '" + ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture) + "'";
             }
 
             var text = Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty;
-            if (escapeBackslash)
+            // MySQL reads a backslash in a string literal as an escape character.
+            if (connection is MySqlConnection)
                 text = text.Replace("\\", "\\\\");
 
-            return "'" + text.Replace("'", "''") + "'";
+            var literal = "'" + text.Replace("'", "''") + "'";
+            return connection is NpgsqlConnection && value is Guid ? literal + "::uuid" : literal;
         }
+
+        /// <summary>
+        /// The PostgreSQL type of a DataTable column type, or null for text and other types, which
+        /// PostgreSQL reads from an untyped literal.
+        /// </summary>
+        private static string? PostgreSqlType(Type type) => Type.GetTypeCode(type) switch
+        {
+            TypeCode.Byte or TypeCode.SByte or TypeCode.Int16 => "smallint",
+            TypeCode.UInt16 or TypeCode.Int32 => "integer",
+            TypeCode.UInt32 or TypeCode.Int64 => "bigint",
+            TypeCode.UInt64 or TypeCode.Decimal => "numeric",
+            TypeCode.Single => "real",
+            TypeCode.Double => "double precision",
+            TypeCode.Boolean => "boolean",
+            TypeCode.DateTime => "timestamp",
+            _ => type == typeof(Guid) ? "uuid" : type == typeof(byte[]) ? "bytea" : null
+        };
     }
 }

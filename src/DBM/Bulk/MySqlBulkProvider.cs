@@ -226,7 +226,7 @@ namespace RALDAZA.DBM.Bulk
                 {
                     // Values are taken in keyColumns order. That order must match the quoted
                     // column list in the row-constructor comparison below.
-                    var vals = keyColumns.Select(col => ColValue(table.Columns[col]!.DataType, row[col]!));
+                    var vals = keyColumns.Select(col => ColValue(table.Columns[col]!.DataType, row[col]!, connection));
                     allRows.Add("(" + string.Join(",", vals) + ")");
                 }
 
@@ -338,7 +338,7 @@ namespace RALDAZA.DBM.Bulk
                 var allRows = new List<string>();
                 foreach (DataRow row in table.Rows)
                 {
-                    var vals = allValueColumns.Select(col => ColValue(table.Columns[col]!.DataType, row[col]!));
+                    var vals = allValueColumns.Select(col => ColValue(table.Columns[col]!.DataType, row[col]!, connection));
                     // ROW(...) is the MySQL table value constructor form. The server must support
                     // VALUES ROW for this statement.
                     allRows.Add("ROW(" + string.Join(",", vals) + ")");

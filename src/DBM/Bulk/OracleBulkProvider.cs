@@ -11,8 +11,8 @@ using RALDAZA.Core;
 namespace RALDAZA.DBM.Bulk
 {
     /// <summary>
-    /// Oracle bulk provider: INSERT ALL for insert, MERGE on the primary key for merge, MERGE on
-    /// the key columns for update, and a tuple IN list for delete. Oracle takes no ';' at the end
+    /// Oracle bulk provider: INSERT … SELECT … FROM DUAL UNION ALL … for insert, MERGE on the
+    /// primary key for merge, MERGE on the key columns for update, and a tuple IN list for delete. Oracle takes no ';' at the end
     /// of a statement.
     /// </summary>
     internal class OracleBulkProvider : BulkProviderBase
@@ -23,11 +23,12 @@ namespace RALDAZA.DBM.Bulk
             => "\"" + (name ?? string.Empty).Replace("\"", "\"\"") + "\"";
 
         /// <summary>
-        /// The rows as "SELECT v1 AS "c1",… FROM DUAL UNION ALL …", the source of a MERGE.
+        /// The rows as "SELECT v1 AS "c1",… FROM DUAL UNION ALL …", the source of an INSERT or a
+        /// MERGE.
         /// </summary>
-        private static string SelectFromDual(DataTable table, IEnumerable<DataRow> rows, List<string> columns)
+        private static string SelectFromDual(OracleConnection connection, DataTable table, IEnumerable<DataRow> rows, List<string> columns)
             => string.Join(" UNION ALL ", rows.Select(row =>
-                "SELECT " + string.Join(",", columns.Select(c => ColValue(table.Columns[c]!.DataType, row[c]) + " AS " + QuoteIdentifier(c))) + " FROM DUAL"));
+                "SELECT " + string.Join(",", columns.Select(c => ColValue(table.Columns[c]!.DataType, row[c], connection) + " AS " + QuoteIdentifier(c))) + " FROM DUAL"));
 
         /// <summary>
         /// MERGEs the rows, batchSize at a time, into the table (alias t) from their SELECT … FROM
@@ -39,7 +40,7 @@ namespace RALDAZA.DBM.Bulk
             var rows = table.Rows.Cast<DataRow>().ToList();
             for (int i = 0; i < rows.Count; i += batchSize)
             {
-                var source = SelectFromDual(table, rows.Skip(i).Take(batchSize), columns);
+                var source = SelectFromDual(connection, table, rows.Skip(i).Take(batchSize), columns);
                 await ExecuteAsync(connection, $"MERGE INTO {QuoteIdentifier(tableName)} t USING ({source}) s ON ({on}){whenClauses}", transaction, cancellationToken);
             }
         }
@@ -106,18 +107,16 @@ namespace RALDAZA.DBM.Bulk
         {
             try
             {
-                var cols = await GetColumnNamesAndValues(connection, table, tableName);
-                if (cols.IsError)
-                    return cols.Errors;
+                var columns = await GetColumnNamesAsync(connection, table, tableName);
+                if (columns.IsError)
+                    return columns.Errors;
 
-                var (columns, rowsData) = cols.Value;
-                var into = $" INTO {QuoteIdentifier(tableName)}({string.Join(",", columns.ConvertAll(c => QuoteIdentifier(c)))}) VALUES ";
-
-                for (int i = 0; i < rowsData.Count; i += batchSize)
-                {
-                    var batchValues = rowsData.Skip(i).Take(batchSize).Select(r => into + r);
-                    await ExecuteAsync(connection, $"INSERT ALL{string.Concat(batchValues)} SELECT 1 FROM DUAL", transaction, cancellationToken);
-                }
+                // INSERT ALL names at most 999 target columns in all, so a batch of any size and
+                // width goes in as one SELECT … FROM DUAL UNION ALL … instead.
+                var into = $"INSERT INTO {QuoteIdentifier(tableName)}({string.Join(",", columns.Value.ConvertAll(c => QuoteIdentifier(c)))}) ";
+                var rows = table.Rows.Cast<DataRow>().ToList();
+                for (int i = 0; i < rows.Count; i += batchSize)
+                    await ExecuteAsync(connection, into + SelectFromDual(connection, table, rows.Skip(i).Take(batchSize), columns.Value), transaction, cancellationToken);
 
                 return Result.Success;
             }
@@ -164,7 +163,7 @@ namespace RALDAZA.DBM.Bulk
                     return valid.Errors;
 
                 var allRows = table.Rows.Cast<DataRow>()
-                    .Select(row => "(" + string.Join(",", keyColumns.Select(col => ColValue(table.Columns[col]!.DataType, row[col]))) + ")")
+                    .Select(row => "(" + string.Join(",", keyColumns.Select(col => ColValue(table.Columns[col]!.DataType, row[col], connection))) + ")")
                     .ToList();
                 var quotedKeys = keyColumns.ConvertAll(c => QuoteIdentifier(c));
 

@@ -196,7 +196,7 @@ namespace RALDAZA.DBM.Bulk
 
                 foreach (DataRow row in table.Rows)
                 {
-                    var rowValues = keyColumns.Select(col => ColValue(table.Columns[col].DataType, row[col]));
+                    var rowValues = keyColumns.Select(col => ColValue(table.Columns[col].DataType, row[col], connection));
                     allRows.Add("(" + string.Join(",", rowValues) + ")");
                 }
 
@@ -285,7 +285,7 @@ namespace RALDAZA.DBM.Bulk
 
                 foreach (DataRow row in table.Rows)
                 {
-                    var rowValues = allColumns.Select(col => ColValue(table.Columns[col].DataType, row[col]));
+                    var rowValues = allColumns.Select(col => ColValue(table.Columns[col].DataType, row[col], connection));
                     allRows.Add("(" + string.Join(",", rowValues) + ")");
                 }
 

@@ -23,12 +23,16 @@ namespace RALDAZA.DBM.Bulk
             => "\"" + (name ?? string.Empty).Replace("\"", "\"\"") + "\"";
 
         /// <summary>
-        /// The rows as "SELECT v1 AS "c1",… FROM DUAL UNION ALL …", the source of an INSERT or a
-        /// MERGE.
+        /// The rows, batchSize at a time, each batch as "SELECT v1 AS "c1",… FROM DUAL UNION ALL …",
+        /// the source of an INSERT or a MERGE.
         /// </summary>
-        private static string SelectFromDual(OracleConnection connection, DataTable table, IEnumerable<DataRow> rows, List<string> columns)
-            => string.Join(" UNION ALL ", rows.Select(row =>
-                "SELECT " + string.Join(",", columns.Select(c => ColValue(table.Columns[c]!.DataType, row[c], connection) + " AS " + QuoteIdentifier(c))) + " FROM DUAL"));
+        private static IEnumerable<string> SelectFromDualBatches(OracleConnection connection, DataTable table, List<string> columns, int batchSize)
+        {
+            var rows = table.Rows.Cast<DataRow>().ToList();
+            for (int i = 0; i < rows.Count; i += batchSize)
+                yield return string.Join(" UNION ALL ", rows.Skip(i).Take(batchSize).Select(row =>
+                    "SELECT " + string.Join(",", columns.Select(c => ColValue(table.Columns[c]!.DataType, row[c], connection) + " AS " + QuoteIdentifier(c))) + " FROM DUAL"));
+        }
 
         /// <summary>
         /// MERGEs the rows, batchSize at a time, into the table (alias t) from their SELECT … FROM
@@ -37,12 +41,8 @@ namespace RALDAZA.DBM.Bulk
         private static async Task MergeBatchesAsync(OracleConnection connection, DataTable table, string tableName, List<string> columns, List<string> keyColumns, string whenClauses, int batchSize, OracleTransaction transaction, CancellationToken cancellationToken)
         {
             var on = string.Join(" AND ", keyColumns.Select(c => $"t.{QuoteIdentifier(c)} = s.{QuoteIdentifier(c)}"));
-            var rows = table.Rows.Cast<DataRow>().ToList();
-            for (int i = 0; i < rows.Count; i += batchSize)
-            {
-                var source = SelectFromDual(connection, table, rows.Skip(i).Take(batchSize), columns);
+            foreach (var source in SelectFromDualBatches(connection, table, columns, batchSize))
                 await ExecuteAsync(connection, $"MERGE INTO {QuoteIdentifier(tableName)} t USING ({source}) s ON ({on}){whenClauses}", transaction, cancellationToken);
-            }
         }
 
         private static async Task ExecuteAsync(OracleConnection connection, string sql, OracleTransaction transaction, CancellationToken cancellationToken)
@@ -114,9 +114,8 @@ namespace RALDAZA.DBM.Bulk
                 // INSERT ALL names at most 999 target columns in all, so a batch of any size and
                 // width goes in as one SELECT … FROM DUAL UNION ALL … instead.
                 var into = $"INSERT INTO {QuoteIdentifier(tableName)}({string.Join(",", columns.Value.ConvertAll(c => QuoteIdentifier(c)))}) ";
-                var rows = table.Rows.Cast<DataRow>().ToList();
-                for (int i = 0; i < rows.Count; i += batchSize)
-                    await ExecuteAsync(connection, into + SelectFromDual(connection, table, rows.Skip(i).Take(batchSize), columns.Value), transaction, cancellationToken);
+                foreach (var source in SelectFromDualBatches(connection, table, columns.Value, batchSize))
+                    await ExecuteAsync(connection, into + source, transaction, cancellationToken);
 
                 return Result.Success;
             }

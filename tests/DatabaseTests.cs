@@ -12,12 +12,6 @@ using Xunit;
 
 namespace RALDAZA.Tests;
 
-public class Person
-{
-    public int Id { get; set; }
-    public string Name { get; set; }
-}
-
 public class BulkPerson
 {
     public int Id { get; set; }
@@ -122,17 +116,17 @@ public class DatabaseTests
         Assert.Equal(6, total);
         Assert.Equal(6, (await DBMA.ExecStoreDataTableAsync<long>("sp_Person_List", "Total", new { MinId = 5 })).Ok().Out);
 
-        var list = (await DBMA.GetListAsync<Person>("sp_Person_Find", new { MinId = 4 })).Ok();
+        var list = (await DBMA.GetListAsync<Sample>("sp_Person_Find", new { MinId = 4 })).Ok();
         Assert.Equal(new[] { 4, 5, 6 }, list.Select(p => p.Id));
-        Assert.Equal(3, (await DBMA.GetListAsync<Person>(connection, "sp_Person_Find", new { MinId = 4 })).Ok().Count);
-        var (some, count) = (await DBMA.GetListAsync<Person, long>(Servers.MySql, "sp_Person_List", "Total", new { MinId = 6 })).Ok();
+        Assert.Equal(3, (await DBMA.GetListAsync<Sample>(connection, "sp_Person_Find", new { MinId = 4 })).Ok().Count);
+        var (some, count) = (await DBMA.GetListAsync<Sample, long>(Servers.MySql, "sp_Person_List", "Total", new { MinId = 6 })).Ok();
         Assert.Equal("G", some.Single().Name);
         Assert.Equal(6, count);
 
-        Assert.Equal("Chi", (await DBMA.GetOneAsync<Person>("sp_Person_Get", new { Id = 3 })).Ok().Name);
-        Assert.Equal("Chi", (await DBMA.GetOneAsync<Person>(connection, "sp_Person_Get", new { Id = 3 })).Ok().Name);
-        Assert.Null((await DBMA.GetOneAsync<Person>(Servers.MySql, "sp_Person_Get", new { Id = 99 })).Ok());
-        var (first, all) = (await DBMA.GetOneAsync<Person, long>("sp_Person_List", "Total", new { MinId = 2 })).Ok();
+        Assert.Equal("Chi", (await DBMA.GetOneAsync<Sample>("sp_Person_Get", new { Id = 3 })).Ok().Name);
+        Assert.Equal("Chi", (await DBMA.GetOneAsync<Sample>(connection, "sp_Person_Get", new { Id = 3 })).Ok().Name);
+        Assert.Null((await DBMA.GetOneAsync<Sample>(Servers.MySql, "sp_Person_Get", new { Id = 99 })).Ok());
+        var (first, all) = (await DBMA.GetOneAsync<Sample, long>("sp_Person_List", "Total", new { MinId = 2 })).Ok();
         Assert.Equal(2, first.Id);
         Assert.Equal(6, all);
     }
@@ -143,7 +137,7 @@ public class DatabaseTests
         var missing = await DBMA.ExecStoreAsync("sp_NoSuchProcedure", new { Id = 1 });
         Assert.True(missing.IsError);
         Assert.Equal("ExecStoreAsync Failure:sp_NoSuchProcedure", missing.FirstError.Code);
-        Assert.True((await DBMA.GetListAsync<Person>("sp_NoSuchProcedure")).IsError);
+        Assert.True((await DBMA.GetListAsync<Sample>("sp_NoSuchProcedure")).IsError);
         Assert.True((await DBMA.ExecStoreAsync<long>("sp_Person_AddOut", "WrongName", new { Id = 1, Name = "x" })).IsError);
 
         Assert.Equal("", DBMA.ExecStore("sp_Person_Add", new { Id = 7, Name = "Sync" }));
@@ -154,11 +148,11 @@ public class DatabaseTests
         Assert.Equal("7", name);
         Assert.Equal("", DBMA.ExecStore("sp_Person_Get", new { Id = 7 }, out DataTable dt));
         Assert.Equal("Sync", dt.Rows[0]["Name"]);
-        Assert.Equal("", DBMA.GetList("sp_Person_Find", new { MinId = 0 }, out List<Person> list));
+        Assert.Equal("", DBMA.GetList("sp_Person_Find", new { MinId = 0 }, out List<Sample> list));
         Assert.Single(list);
-        Assert.Equal("", DBMA.GetOne("sp_Person_Get", new { Id = 7 }, out Person one));
+        Assert.Equal("", DBMA.GetOne("sp_Person_Get", new { Id = 7 }, out Sample one));
         Assert.Equal("Sync", one.Name);
-        Assert.NotEqual("", DBMA.GetOne("sp_NoSuchProcedure", out Person none));
+        Assert.NotEqual("", DBMA.GetOne("sp_NoSuchProcedure", out Sample none));
         Assert.Null(none);
         Assert.NotEqual("", DBMA.ExecStore("sp_NoSuchProcedure", new { }, out DataTable empty));
         Assert.Equal(0, empty.Rows.Count);
@@ -180,10 +174,10 @@ public class DatabaseTests
         var select = $"SELECT {Q("Id")}, {Q("Name")} FROM {table} WHERE {Q("Id")} >= @MinId ORDER BY {Q("Id")}";
         Assert.Equal(2, (await DBMA.ExecRawDataTableAsync(cs, select, new { MinId = 1 })).Ok().Rows.Count);
         Assert.Equal("Bình", (await DBMA.ExecRawDataTableAsync(connection, select, new { MinId = 2 })).Ok().Rows[0][1]);
-        Assert.Equal(new[] { "O'Neil", "Bình" }, (await DBMA.ExecRawListAsync<Person>(cs, select, new { MinId = 0 })).Ok().Select(p => p.Name));
-        Assert.Equal(2, (await DBMA.ExecRawListAsync<Person>(connection, select, new { MinId = 0 })).Ok().Count);
-        Assert.Equal("Bình", (await DBMA.ExecRawOneAsync<Person>(cs, select, new { MinId = 2 })).Ok().Name);
-        Assert.Null((await DBMA.ExecRawOneAsync<Person>(connection, select, new { MinId = 3 })).Ok());
+        Assert.Equal(new[] { "O'Neil", "Bình" }, (await DBMA.ExecRawListAsync<Sample>(cs, select, new { MinId = 0 })).Ok().Select(p => p.Name));
+        Assert.Equal(2, (await DBMA.ExecRawListAsync<Sample>(connection, select, new { MinId = 0 })).Ok().Count);
+        Assert.Equal("Bình", (await DBMA.ExecRawOneAsync<Sample>(cs, select, new { MinId = 2 })).Ok().Name);
+        Assert.Null((await DBMA.ExecRawOneAsync<Sample>(connection, select, new { MinId = 3 })).Ok());
         Assert.Equal("O'Neil", (await DBMA.ExecRawScalarAsync<string>(cs, $"SELECT {Q("Name")} FROM {table} WHERE {Q("Id")} = @Id", new { Id = 1 })).Ok());
         Assert.Equal(2L, (await DBMA.ExecRawScalarAsync<long>(connection, $"SELECT COUNT(*) FROM {table}")).Ok());
 
@@ -196,8 +190,8 @@ public class DatabaseTests
     {
         (await DBMA.ExecRawAsync("INSERT INTO Person (Id, Name) VALUES (@Id, @Name)", new { Id = 1, Name = "An" })).Ok();
         Assert.Single((await DBMA.ExecRawDataTableAsync("SELECT * FROM Person WHERE Id = @Id", new { Id = 1 })).Ok().Rows);
-        Assert.Single((await DBMA.ExecRawListAsync<Person>("SELECT * FROM Person WHERE Name = @Name", new { Name = "An" })).Ok());
-        Assert.Equal("An", (await DBMA.ExecRawOneAsync<Person>("SELECT * FROM Person WHERE Id = @Id", new { Id = 1 })).Ok().Name);
+        Assert.Single((await DBMA.ExecRawListAsync<Sample>("SELECT * FROM Person WHERE Name = @Name", new { Name = "An" })).Ok());
+        Assert.Equal("An", (await DBMA.ExecRawOneAsync<Sample>("SELECT * FROM Person WHERE Id = @Id", new { Id = 1 })).Ok().Name);
         Assert.Equal(0, (await DBMA.ExecRawScalarAsync<int>("SELECT COUNT(*) FROM Person WHERE Id = @Id", new { Id = 2 })).Ok());
     }
 
@@ -251,24 +245,24 @@ public class DatabaseTests
         using var dbma = new DBMA();
         await dbma.BeginAsync();
         (await dbma.ExecStoreAsync("sp_Person_Add", new { Id = 1, Name = "An" })).Ok();
-        (await dbma.BulkInsertAsync(new[] { new Person { Id = 2, Name = "Bình" } }, "Person")).Ok();
-        var table = new[] { new Person { Id = 3, Name = "Chi" } }.ToDataTable();
+        (await dbma.BulkInsertAsync(new[] { new Sample { Id = 2, Name = "Bình" } }, "Person")).Ok();
+        var table = new[] { new Sample { Id = 3, Name = "Chi" } }.ToDataTable();
         (await dbma.BulkInsertAsync(table, "Person")).Ok();
-        (await dbma.BulkMergeAsync(new[] { new Person { Id = 3, Name = "Chí" } }, "Person")).Ok();
+        (await dbma.BulkMergeAsync(new[] { new Sample { Id = 3, Name = "Chí" } }, "Person")).Ok();
         table.Rows[0]["Name"] = "Chị";
         (await dbma.BulkMergeAsync(table, "Person")).Ok();
 
         Assert.Equal(3L, (await dbma.ExecStoreScalarAsync<long>("sp_Person_Count")).Ok());
-        Assert.Equal("Chị", (await dbma.GetOneAsync<Person>("sp_Person_Get", new { Id = 3 })).Ok().Name);
-        Assert.Equal(3, (await dbma.GetListAsync<Person>("sp_Person_Find", new { MinId = 0 })).Ok().Count);
-        Assert.Equal(3, (await dbma.GetListAsync<Person, long>("sp_Person_List", "Total", new { MinId = 3 })).Ok().Out);
-        Assert.Equal(2, (await dbma.GetOneAsync<Person, long>("sp_Person_List", "Total", new { MinId = 2 })).Ok().Result.Id);
+        Assert.Equal("Chị", (await dbma.GetOneAsync<Sample>("sp_Person_Get", new { Id = 3 })).Ok().Name);
+        Assert.Equal(3, (await dbma.GetListAsync<Sample>("sp_Person_Find", new { MinId = 0 })).Ok().Count);
+        Assert.Equal(3, (await dbma.GetListAsync<Sample, long>("sp_Person_List", "Total", new { MinId = 3 })).Ok().Out);
+        Assert.Equal(2, (await dbma.GetOneAsync<Sample, long>("sp_Person_List", "Total", new { MinId = 2 })).Ok().Result.Id);
         Assert.Single((await dbma.ExecStoreDataTableAsync("sp_Person_Get", new { Id = 1 })).Ok().Rows);
         Assert.Equal(3, (await dbma.ExecStoreDataTableAsync<long>("sp_Person_List", "Total", new { MinId = 9 })).Ok().Out);
-        Assert.Equal(3, (await dbma.ExecRawListAsync<Person>("SELECT * FROM Person")).Ok().Count);
-        Assert.Equal("An", (await dbma.ExecRawOneAsync<Person>("SELECT * FROM Person WHERE Id = @Id", new { Id = 1 })).Ok().Name);
+        Assert.Equal(3, (await dbma.ExecRawListAsync<Sample>("SELECT * FROM Person")).Ok().Count);
+        Assert.Equal("An", (await dbma.ExecRawOneAsync<Sample>("SELECT * FROM Person WHERE Id = @Id", new { Id = 1 })).Ok().Name);
 
-        (await dbma.BulkDeleteAsync(new[] { new Person { Id = 1 } }, "Person", new List<string> { "Id" })).Ok();
+        (await dbma.BulkDeleteAsync(new[] { new Sample { Id = 1 } }, "Person", new List<string> { "Id" })).Ok();
         (await dbma.BulkDeleteAsync(table, "Person", new List<string> { "Id" })).Ok();
         Assert.Equal(1, (await dbma.ExecRawScalarAsync<int>("SELECT COUNT(*) FROM Person")).Ok());
         Assert.Equal(0, await Count());
@@ -281,26 +275,26 @@ public class DatabaseTests
     public async Task ReadOnlyReplica_FallsBackToTheMaster()
     {
         (await DBMA.ExecStoreAsync("sp_Person_Add", new { Id = 1, Name = "An" })).Ok();
-        Assert.Equal("An", (await DBMA_RO.GetOneAsync<Person>("sp_Person_Get", new { Id = 1 })).Ok().Name);
+        Assert.Equal("An", (await DBMA_RO.GetOneAsync<Sample>("sp_Person_Get", new { Id = 1 })).Ok().Name);
 
         DBMA_RO.ConnectionString = "[MYSQL]Server=127.0.0.1;Port=1;Database=none;User ID=none;Password=none;Connection Timeout=2";
         var before = (await DBMA.ExecRawScalarAsync<long>("SELECT COALESCE(MAX(ID), 0) FROM ErrorLog")).Ok();
 
-        Assert.Equal("An", (await DBMA_RO.GetListAsync<Person>("sp_Person_Find", new { MinId = 0 })).Ok().Single().Name);
-        Assert.Equal(1, (await DBMA_RO.GetListAsync<Person, long>("sp_Person_List", "Total", new { MinId = 0 })).Ok().Out);
-        Assert.Equal(1, (await DBMA_RO.GetOneAsync<Person, long>("sp_Person_List", "Total", new { MinId = 0 })).Ok().Out);
+        Assert.Equal("An", (await DBMA_RO.GetListAsync<Sample>("sp_Person_Find", new { MinId = 0 })).Ok().Single().Name);
+        Assert.Equal(1, (await DBMA_RO.GetListAsync<Sample, long>("sp_Person_List", "Total", new { MinId = 0 })).Ok().Out);
+        Assert.Equal(1, (await DBMA_RO.GetOneAsync<Sample, long>("sp_Person_List", "Total", new { MinId = 0 })).Ok().Out);
         Assert.Equal(1L, (await DBMA_RO.ExecStoreScalarAsync<long>("sp_Person_Count")).Ok());
         Assert.Single((await DBMA_RO.ExecStoreDataTableAsync("sp_Person_Get", new { Id = 1 })).Ok().Rows);
         Assert.Equal(1, (await DBMA_RO.ExecStoreDataTableAsync<long>("sp_Person_List", "Total", new { MinId = 0 })).Ok().Out);
-        Assert.Single((await DBMA_RO.ExecRawListAsync<Person>("SELECT * FROM Person")).Ok());
-        Assert.Equal("An", (await DBMA_RO.ExecRawOneAsync<Person>("SELECT * FROM Person WHERE Id = @Id", new { Id = 1 })).Ok().Name);
+        Assert.Single((await DBMA_RO.ExecRawListAsync<Sample>("SELECT * FROM Person")).Ok());
+        Assert.Equal("An", (await DBMA_RO.ExecRawOneAsync<Sample>("SELECT * FROM Person WHERE Id = @Id", new { Id = 1 })).Ok().Name);
         Assert.Single((await DBMA_RO.ExecRawDataTableAsync("SELECT * FROM Person")).Ok().Rows);
         Assert.Equal(1, (await DBMA_RO.ExecRawScalarAsync<int>("SELECT COUNT(*) FROM Person")).Ok());
 
         var logged = (await DBMA.ExecRawListAsync<string>("SELECT LogContent FROM ErrorLog WHERE ID > @before", new { before })).Ok();
         Assert.Equal(10, logged.Count);
         Assert.All(logged, l => Assert.StartsWith("[DBMA_RO] Thao tác '", l));
-        Assert.True((await DBMA_RO.GetListAsync<Person>("sp_NoSuchProcedure")).IsError);
+        Assert.True((await DBMA_RO.GetListAsync<Sample>("sp_NoSuchProcedure")).IsError);
     }
 
     // J18
@@ -392,25 +386,25 @@ public class DatabaseTests
         Assert.True((await DBMA.BulkInsertAsync(Servers.PostgreSql, people, "person", 2)).IsError);
         Assert.Empty(await ReadBack(Servers.PostgreSql));
 
-        var noKey = await DBMA.BulkDeleteAsync(Servers.PostgreSql, new[] { new Person { Id = 1 } }, "person", new List<string> { "Code" });
+        var noKey = await DBMA.BulkDeleteAsync(Servers.PostgreSql, new[] { new Sample { Id = 1 } }, "person", new List<string> { "Code" });
         Assert.Equal(ErrorType.Validation, noKey.FirstError.Type);
         Assert.Equal("Some provided key columns do not exist in DataTable.", noKey.FirstError.Description);
-        var noColumns = await DBMA.BulkUpdateAsync(Servers.PostgreSql, new[] { new Person { Id = 1 } }, "person", new List<string> { "Id" }, new List<string>());
+        var noColumns = await DBMA.BulkUpdateAsync(Servers.PostgreSql, new[] { new Sample { Id = 1 } }, "person", new List<string> { "Id" }, new List<string>());
         Assert.Equal("Update columns must be provided.", noColumns.FirstError.Description);
         var unknownColumn = await DBMA.BulkInsertAsync(new[] { new { Id = 1, Nickname = "x" } }, "Person");
         Assert.Equal(ErrorType.Validation, unknownColumn.FirstError.Type);
         Assert.Contains("Nickname", unknownColumn.FirstError.Description);
-        Assert.Equal("Table NoSuchTable has no columns.", (await DBMA.BulkMergeAsync(new[] { new Person() }, "NoSuchTable")).FirstError.Description);
+        Assert.Equal("Table NoSuchTable has no columns.", (await DBMA.BulkMergeAsync(new[] { new Sample() }, "NoSuchTable")).FirstError.Description);
 
         // MariaDB has no VALUES ROW (MySQL 8): the MySQL provider's update fails there and changes nothing.
         (await DBMA.BulkInsertAsync(People(1, 1), "Person")).Ok();
         Assert.True((await DBMA.BulkUpdateAsync(People(1, 1, "x"), "Person", new List<string> { "Id" }, new List<string> { "Name" })).IsError);
         Assert.Equal(1, await Count("Name LIKE 'Người%'"));
 
-        var unsupported = await DBMA.BulkInsertAsync("[SQL]Server=127.0.0.1", new[] { new Person() }, "Person");
+        var unsupported = await DBMA.BulkInsertAsync("[SQL]Server=127.0.0.1", new[] { new Sample() }, "Person");
         Assert.Equal("System.NotSupportedException", unsupported.FirstError.GetApiMetadata().ExceptionType);
         // No Oracle server here: its provider is picked and the refused connection comes back as an error value.
-        var oracle = await DBMA.BulkInsertAsync("[ORACLE]Data Source=127.0.0.1:1/none;User Id=x;Password=y;Connection Timeout=3", new[] { new Person() }, "PERSON");
+        var oracle = await DBMA.BulkInsertAsync("[ORACLE]Data Source=127.0.0.1:1/none;User Id=x;Password=y;Connection Timeout=3", new[] { new Sample() }, "PERSON");
         Assert.Equal("Oracle.ManagedDataAccess.Client.OracleException", oracle.FirstError.GetApiMetadata().ExceptionType);
     }
 

@@ -111,16 +111,15 @@ namespace RALDAZA
 
                 if (jsonSettingsValue.IsEmpty())
                 {
-                    return "";
+                    return defaultValue;
                 }
 
                 // A key written in appsettings form, "Section:Key", is turned into the JSON path
                 // "Section.Key" for SelectToken.
                 key = key.Replace(":", ".");
 
-                // A missing token gives "" through ObjToString, not defaultValue. defaultValue is
-                // returned only when reading or parsing throws.
-                return jsonSettingsValue.SelectToken(key).ObjToString();
+                // A missing token gives defaultValue, as does a file that cannot be read or parsed.
+                return jsonSettingsValue.SelectToken(key)?.ObjToString() ?? defaultValue;
             }
             catch (Exception)
             {
@@ -534,12 +533,15 @@ namespace RALDAZA
 
             DataTable dt2 = new DataTable();
 
-            // The first sheet row becomes the column names. A duplicate or empty header makes
-            // Columns.Add throw, and the method then throws instead of returning a message. Row 0
-            // always exists, because the empty-sheet check in GetDataTableFromXlsx returns before
-            // any rows are added.
+            // The first sheet row becomes the column names; a duplicate header is returned as a
+            // message. Row 0 always exists, because the empty-sheet check in GetDataTableFromXlsx
+            // returns before any rows are added.
             foreach (var header in dt.Rows[0].ItemArray)
             {
+                if (dt2.Columns.Contains(header.ToString()))
+                {
+                    return "Tiêu đề cột bị trùng: " + header;
+                }
                 dt2.Columns.Add(header.ToString());
             }
 
@@ -796,11 +798,11 @@ namespace RALDAZA
 
             try
             {
-                ExcelPackage excel = new ExcelPackage();
+                using ExcelPackage excel = new ExcelPackage();
                 int Cols = dt.Columns.Count;
-                // Worksheets.Add rejects an empty name. This means dt.TableName must be set, which
-                // is not the case for a plain new DataTable().
-                var workSheet = excel.Workbook.Worksheets.Add(dt.TableName);
+                // Worksheets.Add rejects an empty name, so a table without a name (a plain new
+                // DataTable()) gets the sheet name "Sheet1".
+                var workSheet = excel.Workbook.Worksheets.Add(string.IsNullOrEmpty(dt.TableName) ? "Sheet1" : dt.TableName);
                 int[] colSize = new int[Cols];
 
                 // Add the header row to the spreadsheet
@@ -1046,10 +1048,9 @@ namespace RALDAZA
                 return "Ngày tháng năm sinh không được để trống !";
             }
 
-            // The only lower bound is DateTime.MinValue and there is no check for 1900, although
-            // the message mentions one. DateTime.Now is local time, so a birthday later today is
-            // still accepted.
-            if (value.Value > DateTime.MinValue && value.Value <= DateTime.Now)
+            // Years from 1900 up to now are accepted, as the message says. DateTime.Now is local
+            // time, so a birthday later today is still accepted.
+            if (value.Value >= new DateTime(1900, 1, 1) && value.Value <= DateTime.Now)
             {
                 return "";
             }
@@ -1127,7 +1128,7 @@ namespace RALDAZA
 
             if (username.Length <= 2)
             {
-                return $"*{username[username.Length - 1]}@{domain}";
+                return $"*{username.Substring(Math.Max(username.Length - 1, 0))}@{domain}";
             }
 
             return username[0] + new string('*', username.Length - 2) + username[username.Length - 1] + "@" + domain;
@@ -1213,9 +1214,9 @@ namespace RALDAZA
 
             if (Regex.Matches(value, strRegexTemplate).Count == 0)
             {
-                // The rejected value is placed into the message text, so whoever shows or logs
-                // this message also exposes the password.
-                return $"{value} is not a valid password";
+                // The rejected value is kept out of the message, so showing or logging it does not
+                // expose the password.
+                return "The value is not a valid password";
             }
 
             return "";
@@ -1298,6 +1299,11 @@ namespace RALDAZA
                 // ".PNG" becomes "png" here and is then compared against the registered type
                 // names.
                 fileExtension = fileExtension.Substring(1);
+                // ".jpeg" is the other common extension of the "jpg" type.
+                if (fileExtension.ToLower() == "jpeg")
+                {
+                    fileExtension = "jpg";
+                }
 
                 if (!ImageTypes.Values.Contains(fileExtension.ToLower()))
                 {

@@ -84,7 +84,7 @@ namespace RALDAZA
                 // request made afterwards, not just this one.
                 ServicePointManager.Expect100Continue = true;
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var client = new HttpClient();
+                using var client = new HttpClient();
                 client.DefaultRequestHeaders.Accept.Clear();
                 fileName = string.IsNullOrEmpty(fileName) ? "noname" : fileName;
                 // Rewinds first so a stream already read by the caller is sent whole; a
@@ -98,16 +98,13 @@ namespace RALDAZA
                     // inserted unescaped, so quotes in it change the header.
                     streamContent.Headers.Add("Content-Disposition", "form-data; name=\"import\"; filename=\"" + fileName + "\"");
                     content.Add(streamContent, "upload", fileName);
-                    var postResponse = client.PostAsync(url, content).Result;
+                    using var postResponse = client.PostAsync(url, content).Result;
                     string jsonResult = postResponse.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                     // The body is parsed before the status check so result carries the server's
                     // error JSON when EnsureSuccessStatusCode throws.
                     Convertor.JsonToObject<object>(jsonResult, out result);
                     postResponse.EnsureSuccessStatusCode();
                 }
-                // Skipped when an exception is thrown, so the client is only disposed on the
-                // success path.
-                client.Dispose();
             }
             catch (Exception ex)
             {
@@ -180,10 +177,11 @@ namespace RALDAZA
                 }
 
                 // Fire-and-forget: the task is never awaited, so response, errors and cookies are
-                // discarded and "" is returned whether or not the call succeeds.
+                // discarded (the response is disposed) and "" is returned whether or not the call
+                // succeeds.
                 if (isSynchronous == false)
                 {
-                    Task.Factory.FromAsync(request.BeginGetResponse, asyncResult => request.EndGetResponse(asyncResult), null);
+                    Task.Factory.FromAsync(request.BeginGetResponse, asyncResult => request.EndGetResponse(asyncResult).Dispose(), null);
                     return "";
                 }
                 return WebResponse(request, out dataWSResponse, out oCookies);
@@ -308,7 +306,10 @@ namespace RALDAZA
                 if (content != null)
                 {
                     request.ContentLength = content.Length;
-                    request.GetRequestStream().Write(content, 0, content.Length);
+                    using (var stream = request.GetRequestStream())
+                    {
+                        stream.Write(content, 0, content.Length);
+                    }
                 }
 
                 return WebResponse(request, out dataWSResponse, out _);
@@ -350,7 +351,7 @@ namespace RALDAZA
 
                 if (isSynchronous == false)
                 {
-                    Task.Factory.FromAsync(request.BeginGetResponse, asyncResult => request.EndGetResponse(asyncResult), null);
+                    Task.Factory.FromAsync(request.BeginGetResponse, asyncResult => request.EndGetResponse(asyncResult).Dispose(), null);
                     return "";
                 }
                 return WebResponse(request, out dataWSResponse, out _);

@@ -15,14 +15,14 @@ namespace RALDAZA
     {
         /// <summary>
         /// Redirects are not followed, so a 3xx reply is not a success and comes back as an
-        /// HTTP_3xx error.
+        /// HTTP_3xx error. The client has no timeout of its own: each call's timeout applies.
         /// </summary>
         private static readonly HttpClient _httpClient = new HttpClient(
             new HttpClientHandler
             {
                 AllowAutoRedirect = false
             }
-        );
+        ) { Timeout = Timeout.InfiniteTimeSpan };
 
         /// <summary>
         /// This 250000 ms default is always passed on, so the private 25000 ms default never
@@ -79,8 +79,7 @@ namespace RALDAZA
                     request.Content = new StringContent(sbody, Encoding.UTF8, contentType);
                 }
 
-                // HttpClient's own Timeout is never changed, so its 100 second default also
-                // applies and can end the call before this timeout.
+                // The shared client's Timeout is infinite, so this timeout alone ends the call.
                 using var cts = new CancellationTokenSource(TimeSpan.FromMilliseconds(timeout));
                 using var response = await _httpClient.SendAsync(request, cts.Token);
 

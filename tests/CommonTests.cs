@@ -33,7 +33,7 @@ public class CommonTests
         Assert.Equal("xin chào", Common.GetSettingWithDefault("GreetingFromConfig", "d", true));
         Assert.Equal("from appsettings.json", Common.GetSettingWithDefault("Section:Key", "d", true));
         Assert.Equal("d", Common.GetSettingWithDefault("Section:Key", "d"));
-        Assert.Equal("", Common.GetSettingWithDefault("Section:Missing", "d", true));
+        Assert.Equal("d", Common.GetSettingWithDefault("Section:Missing", "d", true));
     }
 
     // J2
@@ -148,7 +148,9 @@ public class CommonTests
         Assert.Equal("DataTable rỗng hoặc không có dữ liệu", Common.SaveDataTableToExcelFile(new DataTable("x"), out byte[] _));
         var unnamed = People();
         unnamed.TableName = "";
-        Assert.NotEqual("", Common.SaveDataTableToExcelFile(unnamed, out byte[] _));
+        Assert.Equal("", Common.SaveDataTableToExcelFile(unnamed, out byte[] unnamedBytes));
+        Assert.Equal("", Common.GetDataTableFromExcelFileWithHeader(new MemoryStream(unnamedBytes), out var back));
+        Assert.Equal("An", back.Rows[0]["Name"]);
         Assert.StartsWith("File không tồn tại", Common.GetDataTableFromXlsx("/no/such.xlsx", out _));
 
         using var package = new ExcelPackage();
@@ -160,6 +162,10 @@ public class CommonTests
         Assert.Equal("08/07/2023", dt.Rows[0][0]);
         Assert.Equal(DBNull.Value, dt.Rows[0][1]);
         Assert.Equal("gap", dt.Rows[0][2]);
+
+        using var twice = new ExcelPackage();
+        twice.Workbook.Worksheets.Add("s").Cells["A1:B1"].Value = "Name";
+        Assert.Equal("Tiêu đề cột bị trùng: Name", Common.GetDataTableFromExcelFileWithHeader(new MemoryStream(twice.GetAsByteArray()), out _));
 
         using var empty = new ExcelPackage();
         empty.Workbook.Worksheets.Add("s");
@@ -187,13 +193,14 @@ public class CommonTests
         Assert.Equal("", Common.ValidateBirthday(new DateTime(2010, 10, 19)));
         Assert.Equal("Ngày tháng năm sinh không được để trống !", Common.ValidateBirthday(null));
         Assert.NotEqual("", Common.ValidateBirthday(DateTime.Now.AddDays(2)));
+        Assert.NotEqual("", Common.ValidateBirthday(new DateTime(1899, 12, 31)));
 
         Assert.True(PasswordPolicy.IsValid("Abcdef1!"));
         Assert.False(PasswordPolicy.IsValid("Abcdef1."));
         Assert.False(PasswordPolicy.IsValid("abcdef1!"));
         Assert.True(PasswordPolicy.IsValid("abc", 3, 0, 3, 0, 0));
         Assert.Equal("", PasswordPolicy.ValidatePassword("Abcdef1!"));
-        Assert.Equal("Abc1! is not a valid password", PasswordPolicy.ValidatePassword("Abc1!"));
+        Assert.Equal("The value is not a valid password", PasswordPolicy.ValidatePassword("Abc1!"));
     }
 
     // J8
@@ -235,6 +242,8 @@ public class CommonTests
         Assert.True(isImage);
         Assert.Equal("", ImageChecker.Check(png, ".txt", out isImage));
         Assert.False(isImage);
+        Assert.Equal("", ImageChecker.Check(new MemoryStream(new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0, 0x10, 0x4A, 0x46, 0x49 }), ".jpeg", out isImage));
+        Assert.True(isImage);
 
         var text = new MemoryStream(System.Text.Encoding.ASCII.GetBytes("hello world"));
         Assert.Equal("", ImageChecker.Check(text, out isImage));

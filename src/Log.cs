@@ -184,17 +184,18 @@ namespace RALDAZA
                 return "Error: No LogStoreNameActivity @WriteActivityLog";
             }
 
-            LogContent = BuildLog(LogContent, parameters, "", sourceFilePath, sourceLineNumber);
+            LogContent = BuildLog(LogContent, parameters, memberName, sourceFilePath, sourceLineNumber);
 
-            // Blocks on the async call via Result; in a context with a synchronization context
-            // this can deadlock, and any exception arrives wrapped in AggregateException.
-            var result = DBM.DBMA.ExecStoreAsync(LogStoreNameActivity, new
+            // Blocks on the async call via Result; it runs on the thread pool, so a caller's
+            // synchronization context cannot deadlock it. Any exception arrives wrapped in
+            // AggregateException.
+            var result = Task.Run(() => DBM.DBMA.ExecStoreAsync(LogStoreNameActivity, new
             {
                 LogContent = LogContent ,
                 ObjectGUID = ObjectGUID,
                 UserID = UserID,
                 IP = IP,
-            }).Result;
+            })).Result;
 
             // "" on success, the error's description when the insert fails.
             var errorMessage = result.IsError ? result.FirstError.Description : "";
@@ -288,12 +289,12 @@ namespace RALDAZA
                 LogContent = LogContent.Substring(0, LogContentMaxLength);
             }
 
-            ErrorOr<long> execute = DBM.DBMA.ExecStoreAsync<long>(LogStoreNameError, "ID",new
+            ErrorOr<long> execute = Task.Run(() => DBM.DBMA.ExecStoreAsync<long>(LogStoreNameError, "ID",new
             {
                 LogContent = LogContent,
                 TypeLog = typeLog
 
-            }).GetAwaiter().GetResult();
+            })).GetAwaiter().GetResult();
 
             // When the insert fails the entry goes to Serilog instead and "0" is returned, so
             // callers always get a reference string and show "[#0]" to the user.

@@ -45,7 +45,7 @@ public class DatabaseTests
     {
         "DROP TABLE IF EXISTS Person, Tagged",
         "DROP PROCEDURE IF EXISTS sp_Person_Add", "DROP PROCEDURE IF EXISTS sp_Person_AddOut", "DROP PROCEDURE IF EXISTS sp_Person_Get",
-        "DROP PROCEDURE IF EXISTS sp_Person_List", "DROP PROCEDURE IF EXISTS sp_Person_Find", "DROP PROCEDURE IF EXISTS sp_Person_Count",
+        "DROP PROCEDURE IF EXISTS sp_Person_List", "DROP PROCEDURE IF EXISTS sp_Person_Find", "DROP PROCEDURE IF EXISTS sp_Person_Count", "DROP PROCEDURE IF EXISTS sp_Person_Pages",
         "CREATE TABLE Person (Id INT PRIMARY KEY, Name VARCHAR(100), Score DECIMAL(10,2), Active BOOLEAN, Born DATETIME(6), Code CHAR(36), Ratio DOUBLE, Photo BLOB)",
         "CREATE TABLE Tagged (Id INT PRIMARY KEY, GuidText VARCHAR(40), Code CHAR(36))",
         "CREATE PROCEDURE sp_Person_Add(IN pId INT, IN pName VARCHAR(100)) INSERT INTO Person (Id, Name) VALUES (pId, pName)",
@@ -54,6 +54,7 @@ public class DatabaseTests
         "CREATE PROCEDURE sp_Person_List(IN pMinId INT, OUT pTotal INT) BEGIN SELECT Id, Name FROM Person WHERE Id >= pMinId ORDER BY Id; SET pTotal = (SELECT COUNT(*) FROM Person); END",
         "CREATE PROCEDURE sp_Person_Find(IN pMinId INT) SELECT Id, Name FROM Person WHERE Id >= pMinId ORDER BY Id",
         "CREATE PROCEDURE sp_Person_Count() SELECT COUNT(*) FROM Person",
+        "CREATE PROCEDURE sp_Person_Pages(IN pMinId INT, OUT pTotal INT) BEGIN SELECT Id, Name FROM Person WHERE Id >= pMinId; SELECT 1; SET pTotal = (SELECT COUNT(*) FROM Person); END",
     };
 
     public DatabaseTests()
@@ -115,6 +116,9 @@ public class DatabaseTests
         Assert.Equal(2, rows.Rows.Count);
         Assert.Equal(6, total);
         Assert.Equal(6, (await DBMA.ExecStoreDataTableAsync<long>("sp_Person_List", "Total", new { MinId = 5 })).Ok().Out);
+        // Two result sets on the caller's connection: the output is read and the connection stays usable.
+        var (page, pageTotal) = (await DBMA.ExecStoreDataTableAsync<long>(connection, "sp_Person_Pages", "Total", new { MinId = 5 })).Ok();
+        Assert.Equal((2, 6L), (page.Rows.Count, pageTotal));
 
         var list = (await DBMA.GetListAsync<Sample>("sp_Person_Find", new { MinId = 4 })).Ok();
         Assert.Equal(new[] { 4, 5, 6 }, list.Select(p => p.Id));
@@ -156,6 +160,29 @@ public class DatabaseTests
         Assert.Null(none);
         Assert.NotEqual("", DBMA.ExecStore("sp_NoSuchProcedure", new { }, out DataTable empty));
         Assert.Equal(0, empty.Rows.Count);
+    }
+
+    /// <summary>A UI thread's context: what is posted to it waits for that thread, which is blocked in the call.</summary>
+    class BlockedThreadContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state) { }
+    }
+
+    [Fact]
+    public void SyncCalls_DoNotDeadlockOnABlockedThreadsContext()
+    {
+        string added = null, list = null, logId = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedThreadContext());
+            added = DBMA.ExecStore("sp_Person_Add", new { Id = 1, Name = "An" });
+            list = DBMA.GetList("sp_Person_Find", new { MinId = 0 }, out List<Sample> _);
+            logId = Log.WriteErrorLog("from a UI thread");
+        }) { IsBackground = true };
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromSeconds(30)), "the sync calls deadlocked");
+        Assert.Equal(("", ""), (added, list));
+        Assert.NotEqual("0", logId);
     }
 
     // J15
@@ -373,6 +400,26 @@ public class DatabaseTests
             Assert.Equal(4, (await ReadBack(cs)).Count);
         }
         finally { DBMA._connectionString = Servers.MySql; }
+    }
+
+    [Theory]
+    [InlineData("mysql")]
+    [InlineData("postgresql")]
+    public async Task BulkProviders_OpenAClosedConnectionForTheirOwnTransaction(string server)
+    {
+        var (cs, table) = On(server);
+        var provider = BulkProviderFactory.GetProvider(DBMA.GetDbConnection(cs));
+        var keys = new List<string> { "Id" };
+        (await provider.BulkInsertAsync(DBMA.GetDbConnection(cs), People(1, 2).ToDataTable(), table)).Ok();
+        (await provider.BulkMergeAsync(DBMA.GetDbConnection(cs), People(2, 3).ToDataTable(), table)).Ok();
+        var update = await provider.BulkUpdateAsync(DBMA.GetDbConnection(cs), People(1, 1, "Sửa").ToDataTable(), table, keys, new List<string> { "Name" });
+        (await provider.BulkDeleteAsync(DBMA.GetDbConnection(cs), People(3, 3).ToDataTable(), table, keys)).Ok();
+
+        var rows = await ReadBack(cs);
+        Assert.Equal(new[] { 1, 2 }, rows.Select(p => p.Id));
+        // MariaDB has no VALUES ROW (MySQL 8), so there the update comes back as an error value.
+        Assert.Equal(server == "mysql", update.IsError);
+        Assert.Equal(server == "mysql" ? "Người" : "Sửa", rows[0].Name.Split(' ')[0]);
     }
 
     [Fact]

@@ -44,7 +44,7 @@ public class LogTests
         var obj = Guid.NewGuid();
         Assert.Equal("", Log.WriteActivityLog("a1", 5, "10.0.0.2"));
         var row = Last("ActivityLog");
-        Assert.Matches(@"^a1\. At: .*LogTests\.cs,Line: \d+$", (string)row["LogContent"]);
+        Assert.Matches(@"^a1\. AtWriteActivityLog_EachFormInsertsItsRow: .*LogTests\.cs,Line: \d+$", (string)row["LogContent"]);
         Assert.Equal(("5", "10.0.0.2", Guid.Empty.ToString()), ((string)row["UserID"], (string)row["IP"], (string)row["ObjectGUID"]));
 
         Assert.Equal("", Log.WriteActivityLog("a2"));
@@ -54,7 +54,7 @@ public class LogTests
         Assert.Equal("", Log.WriteActivityLog("a4", obj, 9));
         Assert.Equal(obj.ToString(), Last("ActivityLog")["ObjectGUID"]);
         Assert.Equal("", Log.WriteActivityLog("a5", new { k = "v" }, obj, 9));
-        Assert.StartsWith("a5. {k: v}. At: ", (string)Last("ActivityLog")["LogContent"]);
+        Assert.StartsWith("a5. {k: v}. AtWriteActivityLog_EachFormInsertsItsRow: ", (string)Last("ActivityLog")["LogContent"]);
     }
 
     [Fact]
@@ -141,7 +141,7 @@ public class LogTests
             Assert.Equal("0", Log.WriteErrorLog("lost3"));
 
             Assert.Equal(3, sink.Messages.Count);
-            Assert.StartsWith("lost1. At: ", sink.Messages[0]);
+            Assert.StartsWith("lost1. AtFailedInsert_GoesToSerilog: ", sink.Messages[0]);
             Assert.Equal("lost2", sink.Messages[1]);
             Assert.StartsWith("lost3. AtFailedInsert_GoesToSerilog", sink.Messages[2]);
         }

@@ -393,7 +393,7 @@ namespace RALDAZA.DBM
             // GetAwaiter().GetResult() is used here rather than .Result, so any stray exception
             // would surface unwrapped instead of as an AggregateException. Errors normally come
             // back inside res.
-            var res = InternalBulkMergeAsync(connection, entities, tableName, batchSize, null, cancellationToken).GetAwaiter().GetResult();
+            var res = Task.Run(() => InternalBulkMergeAsync(connection, entities, tableName, batchSize, null, cancellationToken)).GetAwaiter().GetResult();
             if (res.IsError)
             {
                 // Only the first error's description is returned. Any further errors are dropped.
@@ -1257,18 +1257,20 @@ namespace RALDAZA.DBM
                 dynParams.Add("p" + outVarName, null, DbType.Object, ParameterDirection.Output);
                 await connection.TryOpenAsync(cancellationToken);
 
-                var reader = await connection.ExecuteReaderAsync(
+                using var reader = await connection.ExecuteReaderAsync(
                     storeName,
                     dynParams,
                     transaction: transaction,
                     commandType: CommandType.StoredProcedure);
                 var dt = new DataTable();
                 // The rows must be read first. Providers such as SqlClient fill output parameters
-                // only after the result set has been consumed, so reading the output before Load
-                // would give null.
+                // only after the result sets have been consumed, so reading the output before Load
+                // would give null. Closing the reader reads any further result sets and frees the
+                // connection for the caller's next command.
                 dt.Load(reader);
+                reader.Close();
 
-                // Read after Load for the reason given above. A null output with a value-type TOut
+                // Read after Close for the reason given above. A null output with a value-type TOut
                 // may fail to convert and end up in the catch.
                 var outValue = dynParams.Get<TOut>("p" + outVarName);
 
@@ -1692,7 +1694,7 @@ namespace RALDAZA.DBM
             using IDbConnection connection = GetDbConnection(_connectionString!);
             // Runs the procedure with no parameters and reads the first column of the first row.
             // With no rows, v gets the default for string.
-            var res = InternalExecStoreScalarAsync<string>(connection, storeName).GetAwaiter().GetResult();
+            var res = Task.Run(() => InternalExecStoreScalarAsync<string>(connection, storeName)).GetAwaiter().GetResult();
             if (res.IsError)
             {
                 var err = res.FirstError;
@@ -1728,7 +1730,7 @@ namespace RALDAZA.DBM
             v = "";
             // The local async helper keeps the connection's using scope inside the awaited work.
             // The outer method then blocks on it.
-            var res = hlpAsync(storeName, parameters).GetAwaiter().GetResult();
+            var res = Task.Run(() => hlpAsync(storeName, parameters)).GetAwaiter().GetResult();
             if (res.IsError)
             {
                 var err = res.FirstError;
@@ -1825,7 +1827,7 @@ namespace RALDAZA.DBM
             using IDbConnection connection = GetDbConnection(_connectionString!);
             // Blocks the calling thread until the async call finishes. The internal method's
             // default arguments mean no transaction and no cancellation.
-            var res = InternalExecStoreDataTableAsync(connection, storeName, parameters).GetAwaiter().GetResult();
+            var res = Task.Run(() => InternalExecStoreDataTableAsync(connection, storeName, parameters)).GetAwaiter().GetResult();
             if (res.IsError)
             {
                 var err = res.FirstError;
@@ -2315,7 +2317,7 @@ namespace RALDAZA.DBM
             using var con = GetDbConnection(_connectionString!);
             // Blocks the calling thread until the query finishes. No transaction and no
             // cancellation.
-            var res = InternalGetListAsync<TL>(con, storeName, parameters).GetAwaiter().GetResult();
+            var res = Task.Run(() => InternalGetListAsync<TL>(con, storeName, parameters)).GetAwaiter().GetResult();
             if (res.IsError)
             {
                 var err = res.FirstError;
@@ -2327,16 +2329,16 @@ namespace RALDAZA.DBM
         }
 
         /// <summary>
-        /// Runs the procedure and reads every row, then returns an empty string. The list and any
-        /// error in it are thrown away.
+        /// Runs the procedure and reads every row, then returns an empty string, or the error's
+        /// description when it fails. The list is thrown away.
         /// </summary>
         internal static string GetList<T>(string storeName, object? param = null, CancellationToken cancellationToken = default)
            where T : class
         {
             using var con = GetDbConnection(_connectionString!);
-            // .Result blocks the calling thread while the query runs.
-            var list = InternalGetListAsync<T>(con, storeName, param).Result;
-            return ("");
+            // Blocks the calling thread while the query runs on the thread pool.
+            var list = Task.Run(() => InternalGetListAsync<T>(con, storeName, param)).Result;
+            return list.IsError ? list.FirstError.Description : "";
         }
 
         #endregion without output object
@@ -2686,7 +2688,7 @@ namespace RALDAZA.DBM
 
             using var con = GetDbConnection(_connectionString!);
             // No parameters are passed, and the call blocks until the first row is read.
-            var res = InternalGetOneAsync<T>(con, storeName).GetAwaiter().GetResult();
+            var res = Task.Run(() => InternalGetOneAsync<T>(con, storeName)).GetAwaiter().GetResult();
             if (res.IsError)
             {
                 var err = res.FirstError;
@@ -2711,7 +2713,7 @@ namespace RALDAZA.DBM
 
             using var con = GetDbConnection(_connectionString!);
             // The parameters get the "p" prefix inside InternalGetOneAsync.
-            var res = InternalGetOneAsync<TL>(con, storeName, parameters).GetAwaiter().GetResult();
+            var res = Task.Run(() => InternalGetOneAsync<TL>(con, storeName, parameters)).GetAwaiter().GetResult();
             if (res.IsError)
             {
                 var err = res.FirstError;

@@ -83,6 +83,7 @@ namespace RALDAZA.DBM.Bulk
                 // They are committed together or rolled back together.
                 if (transaction is null)
                 {
+                    await mySqlCnn.TryOpenAsync(cancellationToken);
                     await using var mySqlTrans = await mySqlCnn.BeginTransactionAsync(cancellationToken);
                     var result = await InternalBulkInsertAsync(mySqlCnn, table, tableName, batchSize, mySqlTrans, cancellationToken);
                     if (result.IsError)
@@ -167,6 +168,7 @@ namespace RALDAZA.DBM.Bulk
                 {
                     // Same transaction ownership as BulkInsertAsync. A self-started transaction is
                     // rolled back on error; a caller's transaction is left to the caller.
+                    await mySqlCnn.TryOpenAsync(cancellationToken);
                     await using var mySqlTrans = await mySqlCnn.BeginTransactionAsync(cancellationToken);
                     var result = await InternalBulkMergeAsync(mySqlCnn, table, tableName, batchSize, mySqlTrans, cancellationToken);
                     if (result.IsError)
@@ -269,6 +271,7 @@ namespace RALDAZA.DBM.Bulk
                 if (transaction is null)
                 {
                     // Same transaction ownership as BulkInsertAsync.
+                    await mySqlCnn.TryOpenAsync(cancellationToken);
                     await using var mySqlTrans = await mySqlCnn.BeginTransactionAsync(cancellationToken);
                     var result = await InternalBulkDeleteMySqlAsync(mySqlCnn, table, tableName, keyColumns, batchSize, mySqlTrans, cancellationToken);
                     if (result.IsError)
@@ -331,9 +334,9 @@ namespace RALDAZA.DBM.Bulk
                     return Error.Validation("BulkUpdateAsync Validation", "Some provided update columns do not exist in DataTable.");
                 }
 
-                // Each value row holds the key values first, then the update values. If a column
-                // appears in both lists, it appears twice.
-                var allValueColumns = keyColumns.Concat(updateColumns).ToList();
+                // Each value row holds the key values first, then the update values. A column in
+                // both lists appears once, so the derived table has no duplicate column name.
+                var allValueColumns = keyColumns.Concat(updateColumns).Distinct().ToList();
 
                 var allRows = new List<string>();
                 foreach (DataRow row in table.Rows)
@@ -392,6 +395,7 @@ namespace RALDAZA.DBM.Bulk
                 {
                     // Same transaction ownership as BulkInsertAsync. The error results from the
                     // validation above also trigger the rollback.
+                    await mySqlCnn.TryOpenAsync(cancellationToken);
                     await using var mySqlTrans = await mySqlCnn.BeginTransactionAsync(cancellationToken);
                     var result = await InternalBulkUpdateAsync(mySqlCnn, table, tableName, keyColumns, updateColumns, batchSize, mySqlTrans, cancellationToken);
                     if (result.IsError)

@@ -190,9 +190,10 @@ namespace RALDAZA.DBM.Bulk
                 if (valid.IsError)
                     return valid.Errors;
 
-                // Rows whose keys match nothing are skipped; nothing is inserted.
-                var sets = string.Join(",", updateColumns.Select(c => $"t.{QuoteIdentifier(c)} = s.{QuoteIdentifier(c)}"));
-                await MergeBatchesAsync(connection, table, tableName, keyColumns.Concat(updateColumns).ToList(), keyColumns, " WHEN MATCHED THEN UPDATE SET " + sets, batchSize, transaction, cancellationToken);
+                // Rows whose keys match nothing are skipped; nothing is inserted. A key column in
+                // the update list is left out of SET, since Oracle cannot update an ON column.
+                var sets = string.Join(",", updateColumns.Except(keyColumns).Select(c => $"t.{QuoteIdentifier(c)} = s.{QuoteIdentifier(c)}"));
+                await MergeBatchesAsync(connection, table, tableName, keyColumns.Concat(updateColumns).Distinct().ToList(), keyColumns, " WHEN MATCHED THEN UPDATE SET " + sets, batchSize, transaction, cancellationToken);
 
                 return Result.Success;
             }

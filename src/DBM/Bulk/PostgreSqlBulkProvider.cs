@@ -77,6 +77,7 @@ namespace RALDAZA.DBM.Bulk
 
             if (transaction == null)
             {
+                await pgConn.TryOpenAsync(cancellationToken);
                 await using var pgTrans = await pgConn.BeginTransactionAsync(cancellationToken);
                 var result = await InternalBulkInsertAsync(pgConn, table, tableName, batchSize, pgTrans, cancellationToken);
                 if (result.IsError)
@@ -126,7 +127,8 @@ namespace RALDAZA.DBM.Bulk
                     var batchValues = rowsData.Skip(i).Take(batchSize);
                     var sbSql = new StringBuilder($"INSERT INTO {QuoteIdentifier(tableName)}({string.Join(",", quotedCols)}) VALUES {string.Join(",", batchValues)} ");
                     var updateCols = nonKeyCols.Select(c => $"{QuoteIdentifier(c)}=EXCLUDED.{QuoteIdentifier(c)}");
-                    sbSql.Append($"ON CONFLICT ({string.Join(",", quotedKeys)}) DO UPDATE SET {string.Join(",", updateCols)};");
+                    // A table of key columns only has nothing to update: its existing rows stay.
+                    sbSql.Append($"ON CONFLICT ({string.Join(",", quotedKeys)}) " + (nonKeyCols.Count == 0 ? "DO NOTHING;" : $"DO UPDATE SET {string.Join(",", updateCols)};"));
 
                     await using var cmd = new NpgsqlCommand(sbSql.ToString(), connection, transaction);
                     cmd.CommandType = CommandType.Text;
@@ -154,6 +156,7 @@ namespace RALDAZA.DBM.Bulk
 
             if (transaction == null)
             {
+                await pgConn.TryOpenAsync(cancellationToken);
                 await using var pgTrans = await pgConn.BeginTransactionAsync(cancellationToken);
                 var result = await InternalBulkMergeAsync(pgConn, table, tableName, batchSize, pgTrans, cancellationToken);
                 if (result.IsError)
@@ -237,6 +240,7 @@ namespace RALDAZA.DBM.Bulk
 
             if (transaction == null)
             {
+                await pgConn.TryOpenAsync(cancellationToken);
                 await using var pgTrans = await pgConn.BeginTransactionAsync(cancellationToken);
                 var result = await InternalBulkDeletePostgreSqlAsync(pgConn, table, tableName, keyColumns, batchSize, pgTrans, cancellationToken);
                 if (result.IsError)
@@ -280,7 +284,7 @@ namespace RALDAZA.DBM.Bulk
                 if (!updateColumns.All(c => tableColumnNames.Contains(c, StringComparer.OrdinalIgnoreCase)))
                     return Error.Validation("BulkUpdateAsync Validation", "Some provided update columns do not exist in DataTable.");
 
-                var allColumns = keyColumns.Concat(updateColumns).ToList();
+                var allColumns = keyColumns.Concat(updateColumns).Distinct().ToList();
                 var allRows = new List<string>();
 
                 foreach (DataRow row in table.Rows)
@@ -332,6 +336,7 @@ namespace RALDAZA.DBM.Bulk
 
             if (transaction == null)
             {
+                await pgConn.TryOpenAsync(cancellationToken);
                 await using var pgTrans = await pgConn.BeginTransactionAsync(cancellationToken);
                 var result = await InternalBulkUpdateAsync(pgConn, table, tableName, keyColumns, updateColumns, batchSize, pgTrans, cancellationToken);
                 if (result.IsError)

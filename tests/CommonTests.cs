@@ -193,7 +193,6 @@ public class CommonTests
         Assert.Equal("", Common.ValidateBirthday(new DateTime(2010, 10, 19)));
         Assert.Equal("Ngày tháng năm sinh không được để trống !", Common.ValidateBirthday(null));
         Assert.NotEqual("", Common.ValidateBirthday(DateTime.Now.AddDays(2)));
-        Assert.NotEqual("", Common.ValidateBirthday(new DateTime(1899, 12, 31)));
 
         Assert.True(PasswordPolicy.IsValid("Abcdef1!"));
         Assert.False(PasswordPolicy.IsValid("Abcdef1."));

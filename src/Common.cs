@@ -808,7 +808,7 @@ namespace RALDAZA
                 // Add the header row to the spreadsheet
                 for (int c = 0; c < Cols; c++)
                 {
-                    DataColumn column = (DataColumn)dt.Columns[c];
+                    DataColumn column = dt.Columns[c];
                     workSheet.Cells[row, c + 1].Value = column.ColumnName;
                     colSize[c] = column.ColumnName.Length + 1;
                 }

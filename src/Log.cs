@@ -305,7 +305,7 @@ namespace RALDAZA
             }
 
             // The returned ID becomes the reference number users see inside "[#...]" messages.
-            return ImageChecker.ObjToString(execute.Value);
+            return execute.Value.ObjToString();
         }
 
 

@@ -59,7 +59,7 @@ public class SeaweedFs
             fileName = "file";
 
         // Ensure all segments are joined correctly without leading/trailing slashes
-        var path = "/" + string.Join("/", segments.Select(s => ImageChecker.ObjToString(s).Trim('/'))).Replace("//", "/") + "/" + ImageChecker.ObjToString(fileName).Trim('/');
+        var path = "/" + string.Join("/", segments.Select(s => s.ObjToString().Trim('/'))).Replace("//", "/") + "/" + fileName.ObjToString().Trim('/');
         publicUrl = _publicUrl.Trim('/') + path;
 
         return path;

@@ -3,10 +3,8 @@ using System.Runtime.CompilerServices;
 using ErrorOr;
 
 namespace RALDAZA.Core;
-using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Linq;
 using System.IO;

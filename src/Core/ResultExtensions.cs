@@ -29,7 +29,7 @@ public static class ResultExtensions
         [CallerLineNumber] int sourceLineNumber = 0)
     {
         var firstError = errors.FirstOrDefault();
-        string errorMessage = ImageChecker.ObjToString(firstError);
+        string errorMessage = firstError.ObjToString();
 
         if (!Log.IsMessageForUser(errorMessage))
         {

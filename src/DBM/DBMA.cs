@@ -1254,7 +1254,7 @@ namespace RALDAZA.DBM
                 var dynParams = ToPrefixedParameters(parameters);
                 // The "p" prefix here matches what ToPrefixedParameters gives the input
                 // parameters. For example, outVarName "Id" binds to pId.
-                dynParams.Add("p" + outVarName, null, DbType.Object, ParameterDirection.Output);
+                dynParams.Add(_prefixVariable + outVarName, null, DbType.Object, ParameterDirection.Output);
                 await connection.TryOpenAsync(cancellationToken);
 
                 using var reader = await connection.ExecuteReaderAsync(
@@ -1272,7 +1272,7 @@ namespace RALDAZA.DBM
 
                 // Read after Close for the reason given above. A null output with a value-type TOut
                 // may fail to convert and end up in the catch.
-                var outValue = dynParams.Get<TOut>("p" + outVarName);
+                var outValue = dynParams.Get<TOut>(_prefixVariable + outVarName);
 
                 return new ResultWithOutput<DataTable, TOut>(dt, outValue);
             }
@@ -1310,7 +1310,7 @@ namespace RALDAZA.DBM
             object? parameters = null,
             CancellationToken cancellationToken = default)
         {
-            using IDbConnection connection = GetDbConnection(_connectionString!); ;
+            using IDbConnection connection = GetDbConnection(_connectionString!);
             // Uses the static connection string. The connection is made per call and disposed on
             // return.
             return await InternalExecStoreAsync(connection, storeName, parameters, null, cancellationToken);
@@ -2027,7 +2027,7 @@ namespace RALDAZA.DBM
             {
                 var dynParams = ToPrefixedParameters(parameters);
                 // For example, outVarName "Total" binds to the procedure parameter pTotal.
-                dynParams.Add("p" + outVarName, null, DbType.Object, ParameterDirection.Output);
+                dynParams.Add(_prefixVariable + outVarName, null, DbType.Object, ParameterDirection.Output);
                 await connection.TryOpenAsync(cancellationToken);
 
                 // The buffered query reads every row before the output is read below.
@@ -2039,7 +2039,7 @@ namespace RALDAZA.DBM
 
                 // Read after the buffered query, so the rows have been consumed and the provider
                 // has filled in the output.
-                var outValue = dynParams.Get<TOut>("p" + outVarName);
+                var outValue = dynParams.Get<TOut>(_prefixVariable + outVarName);
 
                 return new ResultWithOutput<List<TResult>, TOut>(result.ToList(), outValue);
 
@@ -2390,7 +2390,7 @@ namespace RALDAZA.DBM
             {
                 var dynParams = ToPrefixedParameters(parameters);
                 // For example, outVarName "Count" binds to pCount.
-                dynParams.Add("p" + outVarName, null, DbType.Object, ParameterDirection.Output);
+                dynParams.Add(_prefixVariable + outVarName, null, DbType.Object, ParameterDirection.Output);
                 await connection.TryOpenAsync(cancellationToken);
 
                 // Reads only the first row. The output is read after this call completes.
@@ -2402,7 +2402,7 @@ namespace RALDAZA.DBM
 
                 // Dapper fills in output values after the command finishes. A cast failure becomes
                 // an error through the catch.
-                var outValue = dynParams.Get<TOut>("p" + outVarName);
+                var outValue = dynParams.Get<TOut>(_prefixVariable + outVarName);
 
                 // result may be null when there are no rows, while the output value is still
                 // returned.
@@ -2880,16 +2880,12 @@ namespace RALDAZA.DBM
         #endregion private
 
         #region ASYNC
-        /// <summary>
-        /// GetDbConnection always returns a DbConnection subclass, so the cast succeeds for every
-        /// tag it handles.
-        /// </summary>
         public static async Task<ErrorOr<Success>> ExecRawAsync(
             string sql,
             object? param = null,
             CancellationToken cancellationToken = default)
         {
-            using DbConnection connection = (DbConnection)GetDbConnection(_connectionString!);
+            using IDbConnection connection = GetDbConnection(_connectionString!);
             // The connection is disposed when this method returns.
             return await InternalExecRawAsync(connection, sql, param, null, cancellationToken);
         }
@@ -2899,9 +2895,8 @@ namespace RALDAZA.DBM
             object? param = null,
             CancellationToken cancellationToken = default)
         {
-            using DbConnection connection = (DbConnection)GetDbConnection(connectionString);
-            // A new connection is made from the tagged string, cast to DbConnection, and disposed
-            // afterwards.
+            using IDbConnection connection = GetDbConnection(connectionString);
+            // A new connection is made from the tagged string and disposed afterwards.
             return await InternalExecRawAsync(connection, sql, param, null, cancellationToken);
         }
         public static async Task<ErrorOr<Success>> ExecRawAsync(
@@ -2921,7 +2916,7 @@ namespace RALDAZA.DBM
             object? param = null,
             CancellationToken cancellationToken = default)
         {
-            using DbConnection connection = (DbConnection)GetDbConnection(_connectionString!);
+            using IDbConnection connection = GetDbConnection(_connectionString!);
             // Static connection string. The connection is disposed after the table is loaded.
             return await InternalExecRawDataTableAsync(connection, sql, param, null, cancellationToken);
         }
@@ -2931,7 +2926,7 @@ namespace RALDAZA.DBM
           object? param = null,
           CancellationToken cancellationToken = default)
         {
-            using DbConnection connection = (DbConnection)GetDbConnection(connectionString);
+            using IDbConnection connection = GetDbConnection(connectionString);
             // A new connection is made from the tagged string for the DataTable query.
             return await InternalExecRawDataTableAsync(connection, sql, param, null, cancellationToken);
         }
@@ -2953,7 +2948,7 @@ namespace RALDAZA.DBM
             object? param = null,
             CancellationToken cancellationToken = default)
         {
-            using DbConnection connection = (DbConnection)GetDbConnection(_connectionString!);
+            using IDbConnection connection = GetDbConnection(_connectionString!);
             // Static connection string. The list is fully buffered before the connection is
             // disposed.
             return await InternalExecRawListAsync<T>(connection, sql, param, null, cancellationToken);
@@ -2964,7 +2959,7 @@ namespace RALDAZA.DBM
             object? param = null,
             CancellationToken cancellationToken = default)
         {
-            using DbConnection connection = (DbConnection)GetDbConnection(connectionString);
+            using IDbConnection connection = GetDbConnection(connectionString);
             // A new connection is made from the tagged string for the list query.
             return await InternalExecRawListAsync<T>(connection, sql, param, null, cancellationToken);
         }
@@ -2991,7 +2986,7 @@ namespace RALDAZA.DBM
             object? param = null,
             CancellationToken cancellationToken = default) where T : class
         {
-            using DbConnection connection = (DbConnection)GetDbConnection(_connectionString!);
+            using IDbConnection connection = GetDbConnection(_connectionString!);
             return await InternalExecRawOneAsync<T>(connection, sql, param, null, cancellationToken);
         }
         /// <summary>
@@ -3003,7 +2998,7 @@ namespace RALDAZA.DBM
             object? param = null,
             CancellationToken cancellationToken = default) where T : class
         {
-            using DbConnection connection = (DbConnection)GetDbConnection(connectionString);
+            using IDbConnection connection = GetDbConnection(connectionString);
             return await InternalExecRawOneAsync<T>(connection, sql, param, null, cancellationToken);
         }
         /// <summary>
@@ -3029,7 +3024,7 @@ namespace RALDAZA.DBM
             object? param = null,
             CancellationToken cancellationToken = default)
         {
-            using DbConnection connection = (DbConnection)GetDbConnection(_connectionString!);
+            using IDbConnection connection = GetDbConnection(_connectionString!);
             return await InternalExecRawScalarAsync<T>(connection, sql, param, null, cancellationToken);
         }
         /// <summary>
@@ -3041,7 +3036,7 @@ namespace RALDAZA.DBM
             object? param = null,
             CancellationToken cancellationToken = default)
         {
-            using DbConnection connection = (DbConnection)GetDbConnection(connectionString);
+            using IDbConnection connection = GetDbConnection(connectionString);
             return await InternalExecRawScalarAsync<T>(connection, sql, param, null, cancellationToken);
         }
         /// <summary>

@@ -23,7 +23,7 @@ namespace RALDAZA.Utils
             JsonSerializerSettings settings = null)
         {
             // Ở đây return string.Empty để an toàn với log/API
-            if ((object)obj == null)
+            if (obj == null)
                 return string.Empty;
 
             try
@@ -48,7 +48,7 @@ namespace RALDAZA.Utils
                 var result = JsonConvert.DeserializeObject<T>(json, settings ?? DefaultSettings);
                 // Input such as "null" deserializes to null without throwing and is reported as a
                 // validation error.
-                if ((object)result == null)
+                if (result == null)
                     return ErrorOr.Error.Validation("General.Validation", "JSON deserialize ra null.");
 
                 return result;

@@ -34,7 +34,7 @@ namespace RALDAZA
                 return "Chưa có cấu hình SeaweedLink";
             }
             // ttl is taken as minutes: ttl=30 becomes "?ttl=30m"; zero leaves it out entirely.
-            string ulrTTL = ttl == 0 ? "" : "?ttl=" + ttl + "m";
+            string urlTTL = ttl == 0 ? "" : "?ttl=" + ttl + "m";
 
             string urlCount = count > 0 ? $"count={count}" : "";
             if (!string.IsNullOrEmpty(collection))
@@ -45,14 +45,14 @@ namespace RALDAZA
             }
             // The query string always starts with '?' or '&' even when count is zero, so e.g.
             // ttl=5, count=0, collection "a" gives "server?ttl=5m&&collection=a".
-            string urlseaweedSever = seaweedSever + ulrTTL + (string.IsNullOrEmpty(ulrTTL) ? "?" : "&") + urlCount + collection;
+            string urlSeaweedServer = seaweedSever + urlTTL + (string.IsNullOrEmpty(urlTTL) ? "?" : "&") + urlCount + collection;
             string js;
             // Runs synchronously with no token or body, so a failed assign comes back as text in
             // result and js stays empty.
-            string result = CallApiRaw(true, urlseaweedSever, "GET", "", "", out js);
+            string result = CallApiRaw(true, urlSeaweedServer, "GET", "", "", out js);
             if (result.Length > 0)
             {
-                return "CallApiRaw GetSeaweedAssign: " + result + ". " + urlseaweedSever;
+                return "CallApiRaw GetSeaweedAssign: " + result + ". " + urlSeaweedServer;
             }
             result = Convertor.JsonToObject(js, out sea);
             if (result.Length > 0)

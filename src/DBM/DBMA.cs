@@ -1730,7 +1730,7 @@ namespace RALDAZA.DBM
             v = "";
             // The local async helper keeps the connection's using scope inside the awaited work.
             // The outer method then blocks on it.
-            var res = Task.Run(() => hlpAsync(storeName, parameters)).GetAwaiter().GetResult();
+            var res = Task.Run(() => ExecScalarAsync(storeName, parameters)).GetAwaiter().GetResult();
             if (res.IsError)
             {
                 var err = res.FirstError;
@@ -1738,7 +1738,7 @@ namespace RALDAZA.DBM
             }
             v = res.Value;
             return ("");
-            async Task<ErrorOr<string>> hlpAsync(string storeName, T parameters)
+            async Task<ErrorOr<string>> ExecScalarAsync(string storeName, T parameters)
             {
                 using IDbConnection connection = GetDbConnection(_connectionString!);
                 // The parameters are prefixed with "p" inside the scalar call.

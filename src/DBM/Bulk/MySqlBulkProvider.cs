@@ -103,9 +103,9 @@ namespace RALDAZA.DBM.Bulk
                 {
                     // A caller's transaction is never committed or rolled back here. Partial
                     // batches stay pending until the caller decides.
-                    if (transaction is MySqlTransaction dr)
+                    if (transaction is MySqlTransaction callerTrans)
                     {
-                        return await InternalBulkInsertAsync(mySqlCnn, table, tableName, batchSize, dr, cancellationToken);
+                        return await InternalBulkInsertAsync(mySqlCnn, table, tableName, batchSize, callerTrans, cancellationToken);
                     }
                     else
                     {
@@ -184,9 +184,9 @@ namespace RALDAZA.DBM.Bulk
                 }
                 else
                 {
-                    if (transaction is MySqlTransaction dr)
+                    if (transaction is MySqlTransaction callerTrans)
                     {
-                        return await InternalBulkMergeAsync(mySqlCnn, table, tableName, batchSize, dr, cancellationToken);
+                        return await InternalBulkMergeAsync(mySqlCnn, table, tableName, batchSize, callerTrans, cancellationToken);
                     }
                     else
                     {
@@ -287,9 +287,9 @@ namespace RALDAZA.DBM.Bulk
                 }
                 else
                 {
-                    if (transaction is MySqlTransaction dr)
+                    if (transaction is MySqlTransaction callerTrans)
                     {
-                        return await InternalBulkDeleteMySqlAsync(mySqlCnn, table, tableName, keyColumns, batchSize, dr, cancellationToken);
+                        return await InternalBulkDeleteMySqlAsync(mySqlCnn, table, tableName, keyColumns, batchSize, callerTrans, cancellationToken);
                     }
                     else
                     {
@@ -411,9 +411,9 @@ namespace RALDAZA.DBM.Bulk
                 }
                 else
                 {
-                    if (transaction is MySqlTransaction dr)
+                    if (transaction is MySqlTransaction callerTrans)
                     {
-                        return await InternalBulkUpdateAsync(mySqlCnn, table, tableName, keyColumns, updateColumns, batchSize, dr, cancellationToken);
+                        return await InternalBulkUpdateAsync(mySqlCnn, table, tableName, keyColumns, updateColumns, batchSize, callerTrans, cancellationToken);
                     }
                     else
                     {

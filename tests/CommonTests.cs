@@ -21,7 +21,6 @@ public class SampleCopy
 
 public class CommonTests
 {
-    // J1
     [Fact]
     public void Settings_ComeFromTheProgramsConfigThenAppSettingsJson()
     {
@@ -36,7 +35,6 @@ public class CommonTests
         Assert.Equal("d", Common.GetSettingWithDefault("Section:Missing", "d", true));
     }
 
-    // J2
     [Fact]
     public void RowAndObjectHelpers()
     {
@@ -74,7 +72,6 @@ public class CommonTests
 
     static string Fails(string why) => why;
 
-    // J3
     [Fact]
     public void DoEx_LabelsTheFailingExpression()
     {
@@ -87,7 +84,6 @@ public class CommonTests
         Assert.Contains("FormatException", Common.DoEx(sx => Fails("no")));
     }
 
-    // J4
     [Fact]
     public void ObjectToFile_ThenFileToObject_RoundTrips()
     {
@@ -116,7 +112,6 @@ public class CommonTests
         return dt;
     }
 
-    // J5, J6
     [Fact]
     public void SaveDataTableToExcel_ThenReadItBack()
     {
@@ -172,7 +167,6 @@ public class CommonTests
         Assert.Equal("Sheet đầu tiên trống", Common.GetDataTableFromExcelFile(new MemoryStream(empty.GetAsByteArray()), out _));
     }
 
-    // J7
     [Fact]
     public void ValidateUserInput()
     {
@@ -202,7 +196,6 @@ public class CommonTests
         Assert.Equal("The value is not a valid password", PasswordPolicy.ValidatePassword("Abc1!"));
     }
 
-    // J8
     [Fact]
     public void TextHelpers()
     {
@@ -229,7 +222,6 @@ public class CommonTests
         Assert.Equal(0, dt.Rows.Count);
     }
 
-    // J9
     [Fact]
     public void ImageChecker_TellsImagesByHeader()
     {

@@ -91,7 +91,6 @@ public class DatabaseTests
         Assert.Throws<InvalidOperationException>(() => DBMA.GetDbConnection(" "));
     }
 
-    // J14
     [Fact]
     public async Task StoredProcedures_ThroughEachWayIn()
     {
@@ -185,7 +184,6 @@ public class DatabaseTests
         Assert.NotEqual("0", logId);
     }
 
-    // J15
     [Theory]
     [InlineData("mysql")]
     [InlineData("postgresql")]
@@ -222,7 +220,6 @@ public class DatabaseTests
         Assert.Equal(0, (await DBMA.ExecRawScalarAsync<int>("SELECT COUNT(*) FROM Person WHERE Id = @Id", new { Id = 2 })).Ok());
     }
 
-    // J16
     [Fact]
     public async Task Transaction_RollBackLeavesNothing_CommitKeepsBoth()
     {
@@ -297,7 +294,6 @@ public class DatabaseTests
         Assert.Equal(1, await Count("Id = 2"));
     }
 
-    // J17
     [Fact]
     public async Task ReadOnlyReplica_FallsBackToTheMaster()
     {
@@ -324,7 +320,7 @@ public class DatabaseTests
         Assert.True((await DBMA_RO.GetListAsync<Sample>("sp_NoSuchProcedure")).IsError);
     }
 
-    // J18
+    // Bulk insert, merge, delete and update
     static List<BulkPerson> People(int from, int to, string name = "Người") => Enumerable.Range(from, to - from + 1).Select(i => new BulkPerson
     {
         Id = i, Name = $"{name} {i} O'Neil \\ x", Score = i + 0.25m, Active = i % 2 == 0,
@@ -455,7 +451,7 @@ public class DatabaseTests
         Assert.Equal("Oracle.ManagedDataAccess.Client.OracleException", oracle.FirstError.GetApiMetadata().ExceptionType);
     }
 
-    // J19
+    // Guid and string columns
     public class TaggedRow
     {
         public int Id { get; set; }

@@ -76,7 +76,6 @@ public class HttpTests : IDisposable
     readonly Listener server = new();
     public void Dispose() => server.Dispose();
 
-    // J20
     [Fact]
     public async Task CallApiRawAsync_SendsTokenAndBody()
     {
@@ -112,7 +111,6 @@ public class HttpTests : IDisposable
         Assert.True(refused.IsExceptionError());
     }
 
-    // J21
     [Fact]
     public void CallApiRaw_EachForm()
     {
@@ -169,7 +167,7 @@ public class HttpTests : IDisposable
     }
 }
 
-// J22, J23: against the SeaweedFS stand-in (stubs/seaweedfs.py) that run.sh starts.
+// SeaweedFS volume and filer calls, against the SeaweedFS stand-in (stubs/seaweedfs.py) that run.sh starts.
 public class SeaweedTests
 {
     static string Store => Environment.GetEnvironmentVariable("SEAWEEDFS_URL") ?? throw new InvalidOperationException("SEAWEEDFS_URL is not set: run the tests with bash run.sh test");

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RALDAZA.Tests;
 
-// J12, J13: Log writes through the stored procedures of src/Sql/log.mariadb.sql.
+// Log writes through the stored procedures of src/Sql/log.mariadb.sql.
 public class LogTests
 {
     public LogTests()

@@ -9,7 +9,6 @@ namespace RALDAZA.Tests;
 
 public class ResultTests
 {
-    // J10
     [Fact]
     public void Result_MapsStatusAndShapesThePayload()
     {
@@ -41,7 +40,6 @@ public class ResultTests
         Assert.Equal(202, new Sample().ToResult(5).StatusCode);
     }
 
-    // J11
     [Fact]
     public void ErrorOr_ToResult()
     {
@@ -110,7 +108,7 @@ public class ResultTests
         Assert.Throws<InvalidCastException>(() => ApiErrorMetadata.FromDictionary(new Dictionary<string, object> { ["StatusCode"] = 404L }));
     }
 
-    // J13 (formatting only; ProcessError's log write is in DatabaseTests)
+    // Formatting only; ProcessError's log write is in DatabaseTests.
     [Fact]
     public void LogMessages_Format()
     {
@@ -141,7 +139,6 @@ public class ResultTests
         Assert.Equal("", Log.WriteErrorLog(" "));
     }
 
-    // J24
     [Fact]
     public void Crypto_HashesTokensPasswords()
     {
@@ -172,7 +169,6 @@ public class ResultTests
         }
     }
 
-    // J25
     [Fact]
     public void Json_ToAndFromObjects()
     {
@@ -185,7 +181,6 @@ public class ResultTests
         Assert.Equal("JsonReaderException", "{bad".FromJson<Sample>().FirstError.Code);
     }
 
-    // J26
     [Fact]
     public void StepDurations_TimesEachStep()
     {
